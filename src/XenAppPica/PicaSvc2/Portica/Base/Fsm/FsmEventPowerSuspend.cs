@@ -1,0 +1,12 @@
+using Obrotro.Portica.Base;
+
+namespace Obrotro.Portica
+{
+    internal class FsmEventPowerSuspend : FsmWaitableEvent
+    {
+        public FsmEventPowerSuspend()
+            : base(EventIds.PowerSuspend)
+        {
+        }
+    }
+}

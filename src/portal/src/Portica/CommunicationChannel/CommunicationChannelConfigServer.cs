@@ -1,0 +1,117 @@
+using Obrotro.Portica.Base;
+using Obrotro.Utils.Diagnostics;
+using System.IO.Pipes;
+using System.Reflection;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace Obrotro.Portica
+{
+    class CommunicationChannelConfigServer
+    {
+        #region Data Members
+        private NPServer _npServer;
+        private bool _bStarted;
+        #endregion
+        #region Constructors
+        public CommunicationChannelConfigServer()
+        {
+            FunctionTrace functionTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+
+            PipeSecurity pipeSecurity = new PipeSecurity();
+
+            pipeSecurity.SetAccessRule(
+                new PipeAccessRule(WindowsIdentity.GetCurrent().Owner,
+                                   PipeAccessRights.FullControl,
+                                   AccessControlType.Allow));
+
+            pipeSecurity.SetAccessRule(
+                new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                                   PipeAccessRights.FullControl,
+                                   AccessControlType.Allow));
+
+            pipeSecurity.SetAccessRule(
+                new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.ServiceSid, null),
+                                   PipeAccessRights.ReadData
+                                   | PipeAccessRights.WriteData
+                                   | PipeAccessRights.ReadAttributes
+                                   | PipeAccessRights.WriteAttributes
+                                   | PipeAccessRights.ReadExtendedAttributes
+                                   | PipeAccessRights.WriteExtendedAttributes
+                                   | PipeAccessRights.ReadPermissions
+                                   | PipeAccessRights.Synchronize,
+                                   AccessControlType.Allow));
+
+			pipeSecurity.SetAccessRule(
+                new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                                   PipeAccessRights.ReadData
+                                   | PipeAccessRights.WriteData
+                                   | PipeAccessRights.ReadAttributes
+                                   | PipeAccessRights.WriteAttributes
+                                   | PipeAccessRights.ReadExtendedAttributes
+                                   | PipeAccessRights.WriteExtendedAttributes
+                                   | PipeAccessRights.ReadPermissions
+                                   | PipeAccessRights.Synchronize,
+                                   AccessControlType.Allow));
+
+            pipeSecurity.SetAccessRule(
+                new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
+                                   PipeAccessRights.ReadData
+                                   | PipeAccessRights.WriteData
+                                   | PipeAccessRights.ReadAttributes
+                                   | PipeAccessRights.WriteAttributes
+                                   | PipeAccessRights.ReadExtendedAttributes
+                                   | PipeAccessRights.WriteExtendedAttributes
+                                   | PipeAccessRights.ReadPermissions
+                                   | PipeAccessRights.Synchronize,
+                                   AccessControlType.Allow));
+
+            pipeSecurity.SetAccessRule(
+                new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
+                                   PipeAccessRights.FullControl,
+                                   AccessControlType.Deny));
+
+            IOCompletionPort iocp = Singleton<IOCompletionPort>.Instance;
+            _npServer = new NPServer(iocp, new ConfigServerConn(Singleton<CommunicationChannelsFacade>.Instance), "CtxPicaSvcConfig", pipeSecurity);
+
+            functionTrace.Exit();
+        }
+        #endregion
+        #region Public Methods
+        public void StartAcceptingConnections()
+        {
+            FunctionTrace functionTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+
+            if (!_bStarted)
+            {
+                _npServer.StartAcceptingConnections(2);
+                _bStarted = true;
+            }
+
+            functionTrace.Exit();
+        }
+
+        public void Stop()
+        {
+            FunctionTrace functionTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+
+            if (_bStarted)
+            {
+                _npServer.Stop();
+                _bStarted = false;
+            }
+
+            functionTrace.Exit();
+        }
+        #endregion
+        #region Public Properties
+        public NPServer NPServer
+        {
+            get
+            {
+                return (_npServer);
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrotro.Portica
+{
+    class CommunicationChannelsConstants
+    {
+        public const int InvalidSessionId = -1;
+    }
+}
