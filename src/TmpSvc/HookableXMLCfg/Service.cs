@@ -11,6 +11,7 @@ using System.ServiceProcess;
 using Microsoft.Win32;
 
 using Obrotro.Diagnostics;
+using Obrotro.Utils.Diagnostics;
 using Obrotro.Portica.Base;
 using Obrotro.Utils.Kernel32;
 using Obrotro.Portica.Properties;
