@@ -113,8 +113,8 @@ namespace Obrotro.Portica
                         // by recreating the console session parameters
 
                         SessionParametersSetSessionKey();
-                        SessionParametersSetProtocol(Protocol.Protocol_ICA);
-                        SessionParametersSetSessionState(Session_State.Session_Active);
+                        SessionParametersSetProtocol(Protocol.Ica);
+                        SessionParametersSetSessionState(Session_State.Active);
                         SessionParametersSetUserInfo();
                         SessionParametersSetRemoteConsoleInfo();
 
@@ -137,8 +137,8 @@ namespace Obrotro.Portica
                     transitionResult.SetFailure();
                 }
 
-                SessionParametersSetProtocol(Protocol.Protocol_Console);
-                SessionParametersSetSessionState(Session_State.Session_Active);
+                SessionParametersSetProtocol(Protocol.Console);
+                SessionParametersSetSessionState(Session_State.Active);
             }
 
             trace.Exit();
@@ -149,8 +149,8 @@ namespace Obrotro.Portica
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
 
             SessionParametersDestroyConsoleInfo();
-            SessionParametersSetProtocol(Protocol.Protocol_Disconnected);
-            SessionParametersSetSessionState(Session_State.Session_Disconnected);
+            SessionParametersSetProtocol(Protocol.Disconnected);
+            SessionParametersSetSessionState(Session_State.Disconnected);
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
 
             transitionResult.SetSuccess();
@@ -260,8 +260,8 @@ namespace Obrotro.Portica
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
 
             SessionParametersSetSessionKey();
-            SessionParametersSetProtocol(Protocol.Protocol_Console);
-            SessionParametersSetSessionState(Session_State.Session_Active);
+            SessionParametersSetProtocol(Protocol.Console);
+            SessionParametersSetSessionState(Session_State.Active);
             SessionParametersSetUserInfo();
             SessionParametersSetConsoleInfo();
             Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
@@ -277,8 +277,8 @@ namespace Obrotro.Portica
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
 
             SessionParametersDestroyConsoleInfo();
-            SessionParametersSetProtocol(Protocol.Protocol_Disconnected);
-            SessionParametersSetSessionState(Session_State.Session_Disconnected);
+            SessionParametersSetProtocol(Protocol.Disconnected);
+            SessionParametersSetSessionState(Session_State.Disconnected);
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
 
             transitionResult.SetSuccess();
@@ -336,8 +336,8 @@ namespace Obrotro.Portica
         {
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
 
-            SessionParametersSetProtocol(Protocol.Protocol_Console);
-            SessionParametersSetSessionState(Session_State.Session_Active);
+            SessionParametersSetProtocol(Protocol.Console);
+            SessionParametersSetSessionState(Session_State.Active);
             Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
 
             transitionResult.SetSuccess();
@@ -392,8 +392,8 @@ namespace Obrotro.Portica
                         // by recreating the console session parameters
 
                         SessionParametersSetSessionKey();
-                        SessionParametersSetProtocol(Protocol.Protocol_ICA);
-                        SessionParametersSetSessionState(Session_State.Session_Active);
+                        SessionParametersSetProtocol(Protocol.Ica);
+                        SessionParametersSetSessionState(Session_State.Active);
                         SessionParametersSetUserInfo();
                         SessionParametersSetRemoteConsoleInfo();
 

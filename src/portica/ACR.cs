@@ -9,6 +9,7 @@ using Obrotro.Portica.Base;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.GroupPolicy.Accessors;
 using Obrotro.Portica.ICA;
+using Obrotro.ICA;
 using Obrotro.Portica.Policy;
 using Obrotro.Portica.Settings;
 

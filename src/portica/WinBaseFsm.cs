@@ -14,7 +14,6 @@ using Obrotro.Portica.Base;
 using Obrotro.Portica.Configuration;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using CDE = IcaCdeStressAssembly.CDE;
 using FunctionTrace = Obrotro.Utils.Diagnostics.FunctionTrace;
 
 namespace Obrotro.Portica

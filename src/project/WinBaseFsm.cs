@@ -297,7 +297,7 @@ namespace Obrotro.Portica
 
         #region CancelReason
 
-        protected void DisplayCancelReasonModalDialogToUser(ModalDialogTopic modalDialogTopic, int timeout, string optionalText, string optionalCaption)
+        protected void DisplayCancelReasonModalDialogToUser(ModalDialogTopic modalDialogTopic, int timeout, string optionalText = null, string optionalCaption = null)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 

@@ -406,7 +406,7 @@ namespace Obrotro.Portica
         public override void ProcessConnectionRegistered(CommunicationChannelServerConn connection, int sessionId)
         {
             var trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            SessionManager.Instance.ProcessAuthenticatorRegistered(sessionId);
+            Singleton<SessionManager>.Instance.ProcessAuthenticatorRegistered(sessionId);
             trace.Exit();
         }
 
@@ -429,7 +429,7 @@ namespace Obrotro.Portica
         public override void ProcessConnectionRegistered(CommunicationChannelServerConn connection, int sessionId)
         {
             var trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            SessionManager.Instance.ProcessSCardAuthenticatorRegistered(sessionId);
+            Singleton<SessionManager>.Instance.ProcessSCardAuthenticatorRegistered(sessionId);
             trace.Exit();
         }
 
@@ -472,7 +472,7 @@ namespace Obrotro.Portica
                         sessionId);
                     try
                     {
-                        SessionManager.Instance.ProcessBrokeredRemoteSessionTicket(sessionId, ticket1, ticket2);
+                        Singleton<SessionManager>.Instance.ProcessBrokeredRemoteSessionTicket(sessionId, ticket1, ticket2);
                     }
                     catch (Exception e)
                     {

@@ -12,18 +12,21 @@ using System;
 using System.Reflection;
 using System.ServiceProcess;
 
+using Obrotro.Portica;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Interop;
 
-namespace Obrotro.Portica.ScmHost
+namespace Obrotro.ScmHost
 {
+    using ServiceBase = System.ServiceProcess.ServiceBase;
+
     static class Program
     {
         static ServiceBase service;
 
         static int Main(string[] args)
         {
-            FieldInfo hook = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic);
+            FieldInfo hook = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
             hook.SetValue(null, Delegate.CreateDelegate(hook.FieldType, typeof(Program).GetMethod("RunServices", BindingFlags.Static | BindingFlags.NonPublic)));
 
             MethodInfo main = typeof(PorticaService).Assembly.EntryPoint;

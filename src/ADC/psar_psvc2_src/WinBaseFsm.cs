@@ -5,6 +5,7 @@ using Obrotro.Portica.Base;
 using Obrotro.Portica.Configuration;
 using Obrotro.Portica.EventLog;
 using Obrotro.Portica.Interop;
+using Obrotro.ICA;
 using Obrotro.StackControlCallback;
 using Obrotro.Utils.Diagnostics;
 using Microsoft.Win32;
@@ -127,7 +128,7 @@ namespace Obrotro.Portica
             else
             {
 
-                Status status = configMgnr.GetNumberValue(ConfigClient.EncryptionLevel, out policyEncryptionLevelVal);
+                Status status = configMgnr.GetNumberValue(ConfigClient.EncryptionLevel, ref policyEncryptionLevelVal);
                 if (status != Obrotro.Portica.Configuration.Status.Success)
                 {
                     ft.Log(FunctionTraceLevel.Error, "Encryption level check: Could not retrieve client encryption level");

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using Obrotro.GroupPolicy.Accessors;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Interop;
+using Obrotro.ICA;
 //END USING SECTION [DO NOT REMOVE]
 
 namespace Obrotro.Portica
@@ -47,7 +48,7 @@ namespace Obrotro.Portica
             {
                 if (SessionKey != ZeroGuid)
                 {
-                    WinBaseFsm winFsm = SessionManager.Instance.RetrieveWinFsm(SessionKey);
+                    WinBaseFsm winFsm = Singleton<SessionManager>.Instance.RetrieveWinFsm(SessionKey);
                     if (winFsm == null)
                     {
                         throw new COMException("Invalid SessionKey", HResultInvalidSessionKey);
@@ -57,7 +58,7 @@ namespace Obrotro.Portica
                     if (currentStateName.StartsWith("Console") || currentStateName.StartsWith("RemoteConsole"))
                     {
                         fTracer.Log(FunctionTraceLevel.Debug, "Stopping listener");
-                        StackManager.Instance.StopListeners(true);
+                        Singleton<StackManager>.Instance.StopListeners(true);
                     }
                     else
                     {
@@ -67,7 +68,7 @@ namespace Obrotro.Portica
                 else
                 {
                     fTracer.Log(FunctionTraceLevel.Debug, "SessionKey is Zero GUID => leave High Availability mode => Stopping listener");
-                    StackManager.Instance.StopListeners(true);
+                    Singleton<StackManager>.Instance.StopListeners(true);
                     _bHighAvailabilityModeEnabled = false;
                 }
             }
@@ -97,7 +98,7 @@ namespace Obrotro.Portica
 
             try
             {
-                if (false == SessionManager.Instance.DisconnectUser(SessionKey))
+                if (false == Singleton<SessionManager>.Instance.DisconnectUser(SessionKey))
                 {
                     throw new COMException("Invalid SessionKey", HResultInvalidSessionKey);
                 }
@@ -133,7 +134,7 @@ namespace Obrotro.Portica
 
             try
             {
-                Guid[] items = SessionManager.Instance.RetrieveFsmActiveSessionKeys();
+                Guid[] items = Singleton<SessionManager>.Instance.RetrieveFsmActiveSessionKeys();
 
                 uint length = 0;
                 foreach (Guid sessionKey in items)
@@ -185,7 +186,7 @@ namespace Obrotro.Portica
             uint userToken = 0;
             try
             {
-                WinBaseFsm winFsm = SessionManager.Instance.RetrieveWinFsm(SessionKey);
+                WinBaseFsm winFsm = Singleton<SessionManager>.Instance.RetrieveWinFsm(SessionKey);
                 if (winFsm != null)
                 {
                     userToken = (uint)winFsm.RequestUserTokenHandle((int)SrcProcessId);
@@ -233,7 +234,7 @@ namespace Obrotro.Portica
 
             try
             {
-                if (false == SessionManager.Instance.LogoffUser(SessionKey))
+                if (false == Singleton<SessionManager>.Instance.LogoffUser(SessionKey))
                 {
                     throw new COMException("Invalid SessionKey", HResultInvalidSessionKey);
                 }
@@ -343,7 +344,7 @@ namespace Obrotro.Portica
 				// startup condition for the console where SessionKey is Zero GUID.
 				if ((ProtocolType == Obrotro.StackControlService.PROTOCOL_TYPE.PROTOCOL_TYPE_ICA) || (ProtocolType == 0))
 				{
-					WinBaseFsm winFsm = SessionManager.Instance.RetrieveConsoleWinFsm();
+					WinBaseFsm winFsm = Singleton<SessionManager>.Instance.RetrieveConsoleWinFsm();
 					if (null != winFsm)
 					{
 						if ((SessionKey != winFsm.SessionKey) && !winFsm.CurrentStateName.Equals("ConsoleLoggedOut"))
@@ -372,12 +373,12 @@ namespace Obrotro.Portica
 				if ((ProtocolType == Obrotro.StackControlService.PROTOCOL_TYPE.PROTOCOL_TYPE_ICA)
 					|| (ProtocolType == Obrotro.StackControlService.PROTOCOL_TYPE.PROTOCOL_TYPE_RDP))
 				{
-					if (HotCache.Instance.GetIsIcaSessionRunning())
+					if (Singleton<HotCache>.Instance.GetIsIcaSessionRunning())
 					{
 						fTracer.Log(FunctionTraceLevel.Debug, "PrepareForConnection for RemoteConsole or RemoteSession with RemoteConsole already connected => trigger an immediate RemoteConsole Disconnect");
 
 						// PUBAPI: in the PICA public API this is an asynchronous disconnect
-						using (LockedItem<IcaSession> lockedIcaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+						using (LockedItem<IcaSession> lockedIcaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
 						{
 							if ((null != lockedIcaSession) && (null != lockedIcaSession.Item))
 							{
@@ -397,7 +398,7 @@ namespace Obrotro.Portica
 						bool bResult = false;
 						try
 						{
-							bResult = StackManager.Instance.StateIsIdle.WaitOne(MaxWaitForEventInMS);
+							bResult = Singleton<StackManager>.Instance.StateIsIdle.WaitOne(MaxWaitForEventInMS);
 						}
 						catch (Exception e)
 						{
@@ -406,7 +407,7 @@ namespace Obrotro.Portica
 						fTracer.Log(FunctionTraceLevel.Debug, "Finished to wait for RemoteConsole stack state to become idle with {0}", bResult ? "success" : "failure (timeout)");
 
 						WinBaseFsm remoteConsoleFsm = null;
-						if (SessionManager.Instance.LookupRemoteConsoleFsm(out remoteConsoleFsm))
+						if (Singleton<SessionManager>.Instance.LookupRemoteConsoleFsm(out remoteConsoleFsm))
 						{
 							remoteConsoleFsm.ResetSessionInLockedStateEvent();
 							if (remoteConsoleFsm.CurrentStateName.Contains("Locked"))
@@ -437,7 +438,7 @@ namespace Obrotro.Portica
 						fTracer.Log(FunctionTraceLevel.Debug, "PrepareForConnection for RemoteConsole or RemoteSession with RemoteConsole not already connected => possible RemoteSession takeover by RemoteConsole or RemoteSession");
 						if (SessionKey != ZeroGuid)
 						{
-							WinBaseFsm remoteSessionFsm = SessionManager.Instance.RetrieveRemoteSessionWinFsm(SessionKey);
+							WinBaseFsm remoteSessionFsm = Singleton<SessionManager>.Instance.RetrieveRemoteSessionWinFsm(SessionKey);
 							if (null != remoteSessionFsm)
 							{
 								string currentStateName = remoteSessionFsm.CurrentStateName;
@@ -473,7 +474,7 @@ namespace Obrotro.Portica
 						_bHighAvailabilityModeEnabled = true;
 					}
 
-					if (!StackManager.Instance.StartListeners(Timeout, true))
+					if (!Singleton<StackManager>.Instance.StartListeners(Timeout, true))
 					{
 						throw new COMException("StartListener Failed", HResultFailed);
 					}
@@ -494,10 +495,10 @@ namespace Obrotro.Portica
 			{
 				if (ProtocolType == Obrotro.StackControlService.PROTOCOL_TYPE.PROTOCOL_TYPE_ICA)
 				{
-					returnDetails.IcaRdpPort = StackManager.Instance.IcaListeningPort;
-					returnDetails.SslPort = StackManager.Instance.SslListeningPort;
-					returnDetails.CgpPort = StackManager.Instance.CgpListeningPort;
-					returnDetails.Html5Port = StackManager.Instance.WebSocketsListeningPort;
+					returnDetails.IcaRdpPort = Singleton<StackManager>.Instance.IcaListeningPort;
+					returnDetails.SslPort = Singleton<StackManager>.Instance.SslListeningPort;
+					returnDetails.CgpPort = Singleton<StackManager>.Instance.CgpListeningPort;
+					returnDetails.Html5Port = Singleton<StackManager>.Instance.WebSocketsListeningPort;
 					// The interface we're implementing only provides a single IP address, so we just
 					// return the first IP address of the host.  If the app is restarted, the first may change...
 					string strIpAddress = "127.0.0.1";  // Return this if we have a glitch in fetching the list.
@@ -561,16 +562,16 @@ namespace Obrotro.Portica
 			{
 				if (ProtocolType == Obrotro.StackControlService.PROTOCOL_TYPE.PROTOCOL_TYPE_ICA)
 				{
-					returnDetails.IcaRdpPort = StackManager.Instance.IcaListeningPort;
-					returnDetails.SslPort = StackManager.Instance.SslListeningPort;
-					returnDetails.CgpPort = StackManager.Instance.CgpListeningPort;
-					returnDetails.Html5Port = StackManager.Instance.WebSocketsListeningPort;
-					udpPortDetails.UdpIcaPort = StackManager.Instance.IcaListeningPort;
+					returnDetails.IcaRdpPort = Singleton<StackManager>.Instance.IcaListeningPort;
+					returnDetails.SslPort = Singleton<StackManager>.Instance.SslListeningPort;
+					returnDetails.CgpPort = Singleton<StackManager>.Instance.CgpListeningPort;
+					returnDetails.Html5Port = Singleton<StackManager>.Instance.WebSocketsListeningPort;
+					udpPortDetails.UdpIcaPort = Singleton<StackManager>.Instance.IcaListeningPort;
 					udpPortDetails.UdpDtlsPort = 0;
-					udpPortDetails.UdpCgpPort = StackManager.Instance.CgpListeningPort;
-					udpPortDetails.UdpHtml5Port = StackManager.Instance.WebSocketsListeningPort;
+					udpPortDetails.UdpCgpPort = Singleton<StackManager>.Instance.CgpListeningPort;
+					udpPortDetails.UdpHtml5Port = Singleton<StackManager>.Instance.WebSocketsListeningPort;
 					ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors();
-					udpPortDetails.HdxOverUdp = icaPolicies.HDXAdaptiveTransport;
+					udpPortDetails.HdxOverUdp = (Obrotro.StackControlService.HDX_OVER_UDP)icaPolicies.HDXAdaptiveTransport;
 					// The interface we're implementing only provides a single IP address, so we just
 					// return the first IP address of the host.  If the app is restarted, the first may change...
 					string strIpAddress = "127.0.0.1";  // Return this if we have a glitch in fetching the list.
@@ -738,7 +739,7 @@ namespace Obrotro.Portica
                 }
 
                 // Call SendMessage unmanaged function
-                WinBaseFsm winFsm = SessionManager.Instance.RetrieveWinFsm(SessionKey);
+                WinBaseFsm winFsm = Singleton<SessionManager>.Instance.RetrieveWinFsm(SessionKey);
                 if (null == winFsm)
                 {
                     //Session key is not valid.
@@ -805,25 +806,25 @@ namespace Obrotro.Portica
             FunctionTrace fTracer = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
             try
             {
-                WinBaseFsm winFsm = SessionManager.Instance.RetrieveConsoleWinFsm();
+                WinBaseFsm winFsm = Singleton<SessionManager>.Instance.RetrieveConsoleWinFsm();
                 if (null != winFsm)
                 {
                     int SessionId = winFsm.SessionId;
-                    if (CommunicationChannelsFacade.Instance.SessionAgentIsRegistered(SessionId))
+                    if (Singleton<CommunicationChannelsFacade>.Instance.SessionAgentIsRegistered(SessionId))
                     {
                         MsgInitiateSystemShutdownReq msg = new MsgInitiateSystemShutdownReq("", 0, true, true, ShutdownReasonFlags.Planned);
                         int isoId = 0;
                         try
                         {
                             // Enter send/receive context
-                            SendReceiveContext ctx = SendReceiveManager.Instance.EnterSendReceiveContext(msg);
+                            SendReceiveContext ctx = Singleton<SendReceiveManager>.Instance.EnterSendReceiveContext(msg);
                             isoId = ctx.LinkedId;
                             fTracer.Log(FunctionTraceLevel.Debug, "Sending MsgInitiateSystemShutdownReq with linkedId: {0}", isoId);
-                            CommunicationChannelsFacade.Instance.SessionAgentSendMessage(SessionId, msg);
+                            Singleton<CommunicationChannelsFacade>.Instance.SessionAgentSendMessage(SessionId, msg);
                             fTracer.Log(FunctionTraceLevel.Debug, "Before waiting to receive MsgInitiateSystemShutdownReq with linkedId: {0}", isoId);
-                            SendReceiveManager.Instance.WaitForSendReceiveContext(ctx, System.Threading.Timeout.Infinite);
+                            Singleton<SendReceiveManager>.Instance.WaitForSendReceiveContext(ctx, System.Threading.Timeout.Infinite);
                             fTracer.Log(FunctionTraceLevel.Debug, "After waiting to receive MsgInitiateSystemShutdownReq with linkedId: {0}", isoId);
-                            SendReceiveManager.Instance.LeaveSendReceiveContext(ctx);
+                            Singleton<SendReceiveManager>.Instance.LeaveSendReceiveContext(ctx);
 
                             Message responseMessage = ctx.MessageToReceive;
                             if (responseMessage.MessageType == MsgTypeInitiateSystemShutdownRsp)

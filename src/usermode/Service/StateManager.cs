@@ -22,7 +22,7 @@ namespace Obrotro.Portica
         private RemoteConsoleUserSessionType _remoteConsoleUserSessionType = RemoteConsoleUserSessionType.Undefined;
 
         private StackManager.StackState _stackState = StackManager.StackState.Shutdown;
-        private StackManager.ListenSubstate _listenSubstate = StackManager.ListenSubstate.Default;
+        private StackManager.ListenSubstate _listenSubstate = StackManager.ListenSubstate.Undefined;
 
         private bool _remoteConsoleUserLoggedOn;
 

@@ -69,8 +69,10 @@ namespace Obrotro.Portica
             StopStackMgr = 0x1,
             IssueLockWorkstation = 0x2,
             ProcessAcr = 0x4,
-            All = (IssueLockWorkstation | ProcessAcr | StopStackMgr),
-            AllWithoutLockWorstation = (ProcessAcr | StopStackMgr)
+            StopAcrTransient = ProcessAcr,
+            StopListeners = 0x8,
+            All = (IssueLockWorkstation | ProcessAcr | StopStackMgr | StopListeners),
+            AllWithoutLockWorstation = (ProcessAcr | StopStackMgr | StopListeners)
         }
 
         protected bool IsUserPartOfAdministratorsGroup(IntPtr userTokenHandle)
@@ -334,11 +336,11 @@ namespace Obrotro.Portica
                 using (LockedItem<IcaSession> lockedItem = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
                     iEdeProductId = lockedItem.Item.ClientConfig.ClientProductId;
                 if (bAcrConnection)
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "ACR", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "ACR", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 else if (this._lastIsReconnect)
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Reconnect", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Reconnect", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 else
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Connect", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Connect", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 this._CeipConnectStartEventLogged = true;
             }
             catch (Exception ex)
@@ -363,18 +365,18 @@ namespace Obrotro.Portica
                     iEdeProductId = lockedItem.Item.ClientConfig.ClientProductId;
                     bGotConnectionStatus = lockedItem.Item.RetrieveConnectionStatus(ref protocolStatus);
                 }
-                Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Disconnect", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "ConnectionDuration", (ulong)(DateTime.Now - this._ConnectionStartTime).TotalSeconds, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "Disconnect", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "ConnectionDuration", (ulong)(DateTime.Now - this._ConnectionStartTime).TotalSeconds, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 if (!bGotConnectionStatus)
                     functionTrace.Log(FunctionTraceLevel.Error, "Failed to query ICA connection status.");
                 else
                 {
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdBytes(output)", protocolStatus.Output.WdBytes, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdFrames(output)", protocolStatus.Output.WdFrames, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "CompressedBytes(output)", protocolStatus.Output.CompressedBytes, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdBytes(input)", protocolStatus.Input.WdBytes, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdFrames(input)", protocolStatus.Input.WdFrames, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "CompressedBytes(input)", protocolStatus.Input.CompressedBytes, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdBytes(output)", protocolStatus.Output.WdBytes, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdFrames(output)", protocolStatus.Output.WdFrames, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "CompressedBytes(output)", protocolStatus.Output.CompressedBytes, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdBytes(input)", protocolStatus.Input.WdBytes, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "WdFrames(input)", protocolStatus.Input.WdFrames, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "CompressedBytes(input)", protocolStatus.Input.CompressedBytes, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 }
                 this._CeipConnectStartEventLogged = false;
             }
@@ -401,11 +403,11 @@ namespace Obrotro.Portica
                 if (!bGotNetworkConfig)
                     functionTrace.Log(FunctionTraceLevel.Error, "Failed to query ICA network config.");
                 else if (networkConfig2.bSslInUse != 0)
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SSL", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SSL", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 else if (networkConfig2.bHtml5InUse != 0)
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "HTML5", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "HTML5", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
                 else if (networkConfig2.bCgpInUse != 0)
-                    Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "CGP", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
+                    Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "CGP", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE, iEdeProductId);
             }
             catch (Exception ex)
             {
@@ -424,7 +426,7 @@ namespace Obrotro.Portica
             try
             {
                 this._SessionStartTime = DateTime.Now;
-                Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SessionStart", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
+                Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SessionStart", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
                 this._CeipSessionStartEventLogged = true;
             }
             catch (Exception ex)
@@ -441,8 +443,8 @@ namespace Obrotro.Portica
             FunctionTrace functionTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             try
             {
-                Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SessionTerminate", Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
-                Singleton<Obrotro.CtxCeip.CtxCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "SessionDuration", (ulong)(DateTime.Now - this._SessionStartTime).TotalSeconds, Obrotro.CtxCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
+                Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetEvent("Hostcore", "WS", "SessionTerminate", Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
+                Singleton<Obrotro.GalretiaCeip.GalretiaCeipProv>.Instance.CeipSetNumericValue("Hostcore", "WS", "SessionDuration", (ulong)(DateTime.Now - this._SessionStartTime).TotalSeconds, Obrotro.GalretiaCeip.CEIP_GROUPING.CEIP_GROUP_UNDEFINED, 0);
                 this._CeipSessionStartEventLogged = false;
             }
             catch (Exception ex)

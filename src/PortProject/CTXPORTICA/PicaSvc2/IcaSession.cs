@@ -1119,8 +1119,8 @@ namespace Obrotro.Portica
                     PolicyWriter.SetSetting(picaPolicySettings, "ClientName", _clientConfig.ClientName);
                     PolicyWriter.SetSetting(picaPolicySettings, "ClientAddressFamily", (int)_clientConfig.ClientSockAddress.AddressFamily);
 
-                    System.Net.IPAddress ClientIPAddr = _clientConfig.ClientSockAddress.IPAddress;
-                    PolicyWriter.SetSetting(picaPolicySettings, "ClientAddress", ClientIPAddr.ToString());
+                    System.Net.IPAddress ClientSockIPAddr = _clientConfig.ClientSockAddress.IPAddress;
+                    PolicyWriter.SetSetting(picaPolicySettings, "ClientAddress", ClientSockIPAddr.ToString());
 
                     PolicyWriter.SetSetting(picaPolicySettings, "ClientDirectory", _clientConfig.ClientDirectory);
                     PolicyWriter.SetSetting(picaPolicySettings, "EncryptionLevel", encryptionLevel);

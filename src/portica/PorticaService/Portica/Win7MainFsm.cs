@@ -63,8 +63,8 @@ namespace Obrotro.Portica
 
                 // Don't use IPC for these
                 SessionParametersSetSessionKey();
-                SessionParametersSetProtocol(Ica.Protocol.Protocol_Console);
-                SessionParametersSetSessionState(Ica.Session_State.State_Ready);
+                SessionParametersSetProtocol(Ica.Protocol.Console);
+                SessionParametersSetSessionState(Ica.Session_State.Ready);
                 SessionParametersSetUserInfo();
                 SessionParametersSetConsoleInfo();
                 SessionParametersSetUserLogonTime();
@@ -457,8 +457,8 @@ namespace Obrotro.Portica
                         functionTrace.Except(exception);
 
                         SessionParametersSetSessionKey();
-                        SessionParametersSetProtocol(Ica.Protocol.Protocol_Remote);
-                    	SessionParametersSetSessionState(Ica.Session_State.State_Ready);
+                        SessionParametersSetProtocol(Ica.Protocol.Remote);
+                    	SessionParametersSetSessionState(Ica.Session_State.Ready);
                         SessionParametersSetUserInfo();
                         SessionParametersSetRemoteConsoleInfo();
 
@@ -478,8 +478,8 @@ namespace Obrotro.Portica
                     transitionResult.SetFailure();
                 }
 
-            	SessionParametersSetProtocol(Ica.Protocol.Protocol_Remote);
-                SessionParametersSetSessionState(Ica.Session_State.State_Disconnected);
+            	SessionParametersSetProtocol(Ica.Protocol.Remote);
+                SessionParametersSetSessionState(Ica.Session_State.Disconnected);
             }
 
             functionTrace.Exit();

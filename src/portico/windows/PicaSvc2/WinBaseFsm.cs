@@ -36,7 +36,7 @@ namespace Obrotro.Portica
         private const int DisconnectedTimerPollingInterval = 60000;     // in milliseconds
         private const int AutoLogonTimeoutDefault = 180000;             // in milliseconds
 
-        protected readonly Guid ZeroGuid = default(Guid);
+        protected static readonly Guid ZeroGuid = default(Guid);
         #endregion Constant
 
         #region Events
@@ -342,13 +342,6 @@ namespace Obrotro.Portica
                         
         #region Remote Session Validate Connection
 
-        public enum RemoteSessionValidateConnectionStatus
-        {
-            VALIDATE_CONNECTION_SUCCESS,
-            VALIDATE_CONNECTION_FAILURE, 
-			VALIDATE_CONNECTION_MUST_TRY_NEXT_BROKER,
-            VALIDATE_CONNECTION_NOTSET
-        };
 
         protected RemoteSessionValidateConnectionStatus _lastRemoteSessionValidateConnectionStatus;
 
@@ -356,14 +349,6 @@ namespace Obrotro.Portica
                         
         #region Client Credentials Logon User
 
-        public enum ClientCredentialsLogonUserStatus
-        {
-            LOGON_USER_SUCCESS,
-            LOGON_USER_FAILURE_NOPER_SMARTCARDREMOVED,
-            LOGON_USER_FAILURE_NOPER,
-            LOGON_USER_FAILURE_OTHER,
-            LOGON_USER_NOTSET
-        }
 
         protected ClientCredentialsLogonUserStatus _lastClientCredentialsLogonUserStatus;
 
@@ -542,7 +527,7 @@ namespace Obrotro.Portica
                 try
                 {
                     SessionParametersSetSessionKey();
-                    SessionParametersSetProtocol(Protocol.ProtocolCDM);
+                    SessionParametersSetProtocol(Protocol.Cdm);
                     SessionParametersSetUserInfo();
                     SessionParametersSetRemoteSessionInfo();
                 }
@@ -562,7 +547,7 @@ namespace Obrotro.Portica
                 try
                 {
                     SessionParametersSetSessionKey();
-                    SessionParametersSetProtocol(Protocol.ProtocolConsole);
+                    SessionParametersSetProtocol(Protocol.Console);
                     SessionParametersSetUserInfo();
                     SessionParametersSetConsoleInfo();
                 }

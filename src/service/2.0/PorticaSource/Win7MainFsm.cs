@@ -187,8 +187,8 @@ namespace Obrotro.Portica
 
             SessionParametersDestroyRemoteConsoleInfo();
 
-            SessionParametersSetProtocol(Protocol.NONE);
-            SessionParametersSetSessionState(Session_State.DISCONNECTED);
+            SessionParametersSetProtocol(Protocol.None);
+            SessionParametersSetSessionState(Session_State.Disconnected);
 
             // Release the remote session for disconnect
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
@@ -226,8 +226,8 @@ namespace Obrotro.Portica
             // Destroy remote console info
             SessionParametersDestroyRemoteConsoleInfo();
 
-            SessionParametersSetProtocol(Protocol.NONE);
-            SessionParametersSetSessionState(Session_State.DISCONNECTED);
+            SessionParametersSetProtocol(Protocol.None);
+            SessionParametersSetSessionState(Session_State.Disconnected);
 
             // Release the remote session for disconnect
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
@@ -291,8 +291,8 @@ namespace Obrotro.Portica
 
             SwitchToRemoteConsoleDisplay(40, 200);
 
-            SessionParametersSetProtocol(Protocol.NULL);
-            SessionParametersSetSessionState(Session_State.ACTIVE);
+            SessionParametersSetProtocol(Protocol.None);
+            SessionParametersSetSessionState(Session_State.Active);
 
             // Let broker know that remote console reconnected to this machine
             Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
@@ -724,8 +724,8 @@ namespace Obrotro.Portica
 
             SessionParametersDestroyRemoteConsoleInfo();
 
-            SessionParametersSetProtocol(Protocol.NONE);
-            SessionParametersSetSessionState(Session_State.DISCONNECTED);
+            SessionParametersSetProtocol(Protocol.None);
+            SessionParametersSetSessionState(Session_State.Disconnected);
 
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
 

@@ -2,6 +2,7 @@ namespace Obrotro.Portica
 {
   using Obrotro.Portica.Base;
   using Obrotro.GroupPolicy.Accessors;
+  using Obrotro.ICA;
   using Obrotro.Utils.Diagnostics;
   using Obrotro.Utils.Kernel32;
   using System;

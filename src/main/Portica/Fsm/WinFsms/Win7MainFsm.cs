@@ -510,8 +510,8 @@ namespace Obrotro.Portica
             RequestStopShell( );
 
             SessionParametersDestroyRemoteConsoleInfo( );
-            SessionParametersSetProtocol( Protocol.Protocol_None );
-            SessionParametersSetSessionState( Session_State.State_Disconnected );
+            SessionParametersSetProtocol( Protocol.None );
+            SessionParametersSetSessionState( Session_State.Disconnected );
 
             // Update CBR state
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
@@ -536,8 +536,8 @@ namespace Obrotro.Portica
             ft.Log("SwitchToRemoteSession from SessionId: {0} UserSid: {1}", eo.SessionId, eo.UserSid);
 
             SessionParametersDestroyRemoteConsoleInfo();
-            SessionParametersSetProtocol(Protocol.Protocol_None);
-            SessionParametersSetSessionState(Session_State.State_Disconnected);
+            SessionParametersSetProtocol(Protocol.None);
+            SessionParametersSetSessionState(Session_State.Disconnected);
 
             // Update CBR state
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
@@ -572,8 +572,8 @@ namespace Obrotro.Portica
             RequestStopShell( );
 
             SessionParametersDestroyRemoteConsoleInfo( );
-            SessionParametersSetProtocol( Protocol.Protocol_None );
-            SessionParametersSetSessionState( Session_State.State_Disconnected );
+            SessionParametersSetProtocol( Protocol.None );
+            SessionParametersSetSessionState( Session_State.Disconnected );
 
             // Update CBR state
             Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId);
@@ -603,8 +603,8 @@ namespace Obrotro.Portica
             const int desktopWidth = 40;
             const int desktopHeight = 200;
             SwitchToRemoteConsoleDisplay( desktopWidth, desktopHeight );
-            SessionParametersSetProtocol( Protocol.Protocol_Console );
-            SessionParametersSetSessionState( Session_State.State_Active );
+            SessionParametersSetProtocol( Protocol.Console );
+            SessionParametersSetSessionState( Session_State.Active );
 
             // Update CBR state
             Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);

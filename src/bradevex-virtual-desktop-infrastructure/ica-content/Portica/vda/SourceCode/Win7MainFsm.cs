@@ -31,7 +31,7 @@ namespace Obrotro.Portica
 
             if (upperWinStationName == "CONSOLE")
             {
-                if (sessionInfo.State == WtsConnectState.Active)
+                if (sessionInfo.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                 {
                     tr.Log(FunctionTraceLevel.Warning, "SessionId: {0} InitialState: ConsoleLoggedOn", sessionInfo.SessionId);
                     SetInitialState(StateIds.ConsoleLoggedOn);
@@ -44,7 +44,7 @@ namespace Obrotro.Portica
             }
             else if (upperWinStationName.StartsWith("RDP"))
             {
-                if (sessionInfo.State == WtsConnectState.Active)
+                if (sessionInfo.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                 {
                     tr.Log(FunctionTraceLevel.Warning, "SessionId: {0} Initial state: RemoteSessionLoggedOn", sessionInfo.SessionId);
                     SetInitialState(StateIds.RemoteSessionLoggedOn);
@@ -125,7 +125,7 @@ namespace Obrotro.Portica
                     base.SessionParametersSetUserInfo();
 
                     // Set Logged on state ready
-                    base.SessionParametersSetSessionState(Session_State.SESSION_STATE_LOGGED_ON);
+                    base.SessionParametersSetSessionState(Session_State.LoggedOn);
 
                     AddUserAccessRightsToCommunicationChannelUserAgent(this.UserSid);
                     AddUserAccessRightsToCommunicationChannelFusChoiceDialog(this.UserSid);
@@ -254,10 +254,10 @@ namespace Obrotro.Portica
                 SessionParametersSetSessionKey();
 
                 // Ensure that Protocol is set BEFORE calling BrokerAgentValidateConnection - will be needed there
-                SessionParametersSetProtocol(Protocol.Protocol_Ica);
+                SessionParametersSetProtocol(Protocol.Ica);
 
                 // Set state connected
-                SessionParametersSetSessionState(Session_State.SESSION_STATE_CONNECTED);
+                SessionParametersSetSessionState(Session_State.Connect);
 
                 // Notify connected
                 Singleton<BrokerAgentFacade>.Instance.NotifyConnected(this.SessionKey, this.SessionId);

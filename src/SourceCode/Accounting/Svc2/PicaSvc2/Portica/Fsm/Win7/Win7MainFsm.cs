@@ -30,15 +30,15 @@ namespace Obrotro.Portica
             // Signal the event
             if (isAcrEnabled)
             {
-                StackManager.Instance.SignalConnectedWithAcrEnabled(true);
+                Singleton<StackManager>.Instance.SignalConnectedWithAcrEnabled(true);
             }
             else
             {
-                StackManager.Instance.SignalConnected(true);
+                Singleton<StackManager>.Instance.SignalConnected(true);
             }
 
             // Reject user if she is not allowed to launch this published application
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 if (icaSession.Item.IsPublishedApp && !icaSession.Item.IsUserAllowedToLaunchApp(domain, username))
                 {
@@ -56,19 +56,19 @@ namespace Obrotro.Portica
 
             if (!reconnectForPrinting)
             {
-                PrintManager.Instance.NotifyRemoteConsoleLogon(UserSid);
+                Singleton<PrintManager>.Instance.NotifyRemoteConsoleLogon(UserSid);
             }
 
-            StateManager.Instance.NotifyRemoteConsoleLogon(UserSid);
+            Singleton<StateManager>.Instance.NotifyRemoteConsoleLogon(UserSid);
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.SetDisconnectEventForUser(username, domain);
             }
 
             bool isCgpUsed = false;
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.SetClientDetails(username, domain);
 
@@ -90,11 +90,11 @@ namespace Obrotro.Portica
                 trace.Log(FunctionTraceLevel.Info, "Non-CGP/Non-SR connection, ACR is not enabled, and HDX Enlightened Data Transport over UDP is not enabled => stop listener(s) MsiEnabled: {0} Timeout: {1}", msiSettings.Enabled, (uint)(msiSettings.Timeout != 0 ? (int)msiSettings.Timeout : 7));
                 if (msiSettings.Enabled != 0)
                 {
-                    StackManager.Instance.StopListenersWithDelay(msiSettings.Timeout, true);
+                    Singleton<StackManager>.Instance.StopListenersWithDelay(msiSettings.Timeout, true);
                 }
                 else
                 {
-                    StackManager.Instance.StopListenersWithDelay(7, true);
+                    Singleton<StackManager>.Instance.StopListenersWithDelay(7, true);
                 }
             }
 
@@ -130,7 +130,7 @@ namespace Obrotro.Portica
                 throw new PorticaException("Client encryption level is too low");
             }
 
-            if (_lastLicenseResult != ValidateConnectionStatus.Success)
+            if (_lastLicenseResult != LICENSE_RESULT.LICENSE_RESULT_LICENSED)
             {
                 trace.Log(FunctionTraceLevel.Error, "No license available");
 
@@ -142,7 +142,7 @@ namespace Obrotro.Portica
             }
 
             // Dvc is alive
-            DisplayManager dvcManager = SessionManager.Instance.GetDisplayManager();
+            DisplayManager dvcManager = Singleton<SessionManager>.Instance.GetDisplayManager();
 
             if (dvcManager != null)
             {
@@ -159,43 +159,43 @@ namespace Obrotro.Portica
 
             if (isAcrEnabled)
             {
-                StackManager.Instance.Acr.SetupForUser(Domain, Username);
+                Singleton<StackManager>.Instance.Acr.SetupForUser(Domain, Username);
             }
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.RefreshCdmPolicies((uint)SessionId);
             }
 
-            PrintManager.Instance.NotifyRemoteConsoleLaunchShell();
+            Singleton<PrintManager>.Instance.NotifyRemoteConsoleLaunchShell();
 
-            if (CommunicationChannelsFacade.Instance.UserAgentIsRegistered(SessionId))
+            if (Singleton<CommunicationChannelsFacade>.Instance.UserAgentIsRegistered(SessionId))
             {
                 RequestStartShell();
             }
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.UpdateHotCache();
             }
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.SetSessionFullyInitialized();
             }
 
             SetUsernameDomainInConfigurationManager(username, domain);
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.NotifyNewSession((uint)SessionId);
             }
 
-            PrintManager.Instance.NotifyNewRemoteConsoleSession(SessionId);
+            Singleton<PrintManager>.Instance.NotifyNewRemoteConsoleSession(SessionId);
 
             SessionParametersSetSessionKey();
-            SessionParametersSetProtocol(Obrotro.Ica.Protocol.ICA);
-            SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_ACTIVE);
+            SessionParametersSetProtocol(Obrotro.Ica.Protocol.Ica);
+            SessionParametersSetSessionState(Obrotro.Ica.Session_State.Active);
             SessionParametersSetUserInfo();
             SessionParametersSetRemoteConsoleInfo();
             if (!reconnect)
@@ -203,19 +203,19 @@ namespace Obrotro.Portica
                 SessionParametersSetUserLogonTime();
             }
 
-            using (LockedItem<IcaSession> icaSession = LockedContainer<IcaSession>.Instance.GetLockedItem())
+            using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
             {
                 icaSession.Item.SetCtxSrSessionID();
             }
 
             if (reconnect)
             {
-                BrokerAgentFacade.Instance.NotifyReconnect(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
             }
             else
             {
-                BrokerAgentFacade.Instance.NotifyLogon(SessionKey, SessionId);
-                BrokerAgentFacade.Instance.NotifyLogonComplete(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogon(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogonComplete(SessionKey, SessionId);
             }
 
             StartConnectionAndIdleTimers();
@@ -245,9 +245,9 @@ namespace Obrotro.Portica
                 }
             }
 
-            PrintManager.Instance.NotifyUserLogon(SessionId, UserTokenHandle);
-            PrintManager.Instance.NotifyRemoteSessionLogon(UserSid);
-            StateManager.Instance.NotifyRemoteSessionLogon(UserSid);
+            Singleton<PrintManager>.Instance.NotifyUserLogon(SessionId, UserTokenHandle);
+            Singleton<PrintManager>.Instance.NotifyRemoteSessionLogon(UserSid);
+            Singleton<StateManager>.Instance.NotifyRemoteSessionLogon(UserSid);
 
             if (!isBrokered)
             {
@@ -258,7 +258,7 @@ namespace Obrotro.Portica
 
                 try
                 {
-                    brokerAgentValidationResult = BrokerAgentFacade.Instance.BrokerAgentValidateConnection(connectionDetails);
+                    brokerAgentValidationResult = Singleton<BrokerAgentFacade>.Instance.BrokerAgentValidateConnection(connectionDetails);
                 }
                 catch (COMException ex)
                 {
@@ -295,8 +295,8 @@ namespace Obrotro.Portica
             }
 
             SessionParametersSetSessionKey();
-            SessionParametersSetProtocol(Obrotro.Ica.Protocol.RDP);
-            SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_ACTIVE);
+            SessionParametersSetProtocol(Obrotro.Ica.Protocol.Remote);
+            SessionParametersSetSessionState(Obrotro.Ica.Session_State.Active);
 
             SessionParametersSetUserInfo();
             SessionParametersSetRemoteSessionInfo();
@@ -307,12 +307,12 @@ namespace Obrotro.Portica
 
             if (reconnect)
             {
-                BrokerAgentFacade.Instance.NotifyReconnect(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
             }
             else
             {
-                BrokerAgentFacade.Instance.NotifyLogon(SessionKey, SessionId);
-                BrokerAgentFacade.Instance.NotifyLogonComplete(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogon(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogonComplete(SessionKey, SessionId);
             }
 
             if (isBrokered)
@@ -326,11 +326,11 @@ namespace Obrotro.Portica
                         DisplayCancelReasonModalDialogToUser(ModalDialogTopic.BrokeredUserNotLoggedOnUser, DisplayCancelReasonModalDialogTimeout);
 
                         // This goes to VDA announcement code path
-                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
                         TriggerSessionLogoff();
                         SessionParametersDestroyRemoteSessionInfo();
-                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.NONE);
-                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.None);
+                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
 
                         throw new PorticaException("Brokered UserSid is different from (logged on) UserSid");
                     }
@@ -338,18 +338,18 @@ namespace Obrotro.Portica
                     {
                         trace.Log(FunctionTraceLevel.Info, "Brokered UserSid is the same as (logged on) UserSid => allow session");
 
-                        if (_lastLicenseResult != ValidateConnectionStatus.Success)
+                        if (_lastLicenseResult != LICENSE_RESULT.LICENSE_RESULT_LICENSED)
                         {
                             DisplayCancelReasonModalDialogToUser(ModalDialogTopic.LicensingError, DisplayCancelReasonModalDialogTimeout, this._lastLicenseMessage, this._lastLicenseMessageTitle);
 
                             SessionParametersDestroyRemoteSessionInfo();
-                            SessionParametersSetProtocol(Obrotro.Ica.Protocol.NONE);
+                            SessionParametersSetProtocol(Obrotro.Ica.Protocol.None);
                             if (this._lastIsReconnect)
                             {
                                 trace.Log("Previous ValidationResult IsReconnect was true => existing session => disconnect");
 
-                                SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_LOGGED_OFF);
-                                BrokerAgentFacade.Instance.NotifyDisconnect(SessionKey, SessionId, StackControlCallback.SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
+                                SessionParametersSetSessionState(Obrotro.Ica.Session_State.LoggedOff);
+                                Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId, SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
 
                                 throw new PorticaException("No license available");
                             }
@@ -357,7 +357,7 @@ namespace Obrotro.Portica
                             {
                                 trace.Log("Previous ValidationResult IsReconnect was false => new session => disconnect then logoff");
 
-                                SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                                SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
                                 TriggerSessionLogoff();
 
                                 throw new PorticaException("No license available");
@@ -375,13 +375,13 @@ namespace Obrotro.Portica
                         DisplayCancelReasonModalDialogToUser(ModalDialogTopic.NoSlotAvailable, DisplayCancelReasonModalDialogTimeout, "", "");
 
                         SessionParametersDestroyRemoteSessionInfo();
-                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.NONE);
+                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.None);
                         if (this._lastIsReconnect)
                         {
                             trace.Log("Previous ValidationResult IsReconnect was true => existing session => disconnect");
 
-                            SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_LOGGED_OFF);
-                            BrokerAgentFacade.Instance.NotifyDisconnect(SessionKey, SessionId, StackControlCallback.SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
+                            SessionParametersSetSessionState(Obrotro.Ica.Session_State.LoggedOff);
+                            Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId, SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
 
                             throw new PorticaException("ValidateConnection failure");
                         }
@@ -389,7 +389,7 @@ namespace Obrotro.Portica
                         {
                             trace.Log("Previous ValidationResult IsReconnect was false => new session => disconnect then logoff");
 
-                            SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                            SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
                             TriggerSessionLogoff();
 
                             throw new PorticaException("ValidateConnection failure");
@@ -425,20 +425,20 @@ namespace Obrotro.Portica
                     {
                         // This goes to VDA announcement code path
                         SessionParametersDestroyRemoteSessionInfo();
-                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.NONE);
-                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_LOGGED_OFF);
-                        BrokerAgentFacade.Instance.NotifyDisconnect(SessionKey, SessionId, StackControlCallback.SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
+                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.None);
+                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.LoggedOff);
+                        Singleton<BrokerAgentFacade>.Instance.NotifyDisconnect(SessionKey, SessionId, SESSION_EVENT_REASON.SESSION_EVENT_REASON_NONE);
 
                         throw new PorticaException("User does not belong to DirectAccessUsers Group");
                     }
                     else
                     {
                         // This goes to VDA announcement code path
-                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
                         TriggerSessionLogoff();
                         SessionParametersDestroyRemoteSessionInfo();
-                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.NONE);
-                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_DOWN);
+                        SessionParametersSetProtocol(Obrotro.Ica.Protocol.None);
+                        SessionParametersSetSessionState(Obrotro.Ica.Session_State.Disconnected);
 
                         throw new PorticaException("User does not belong to DirectAccessUsers Group");
                     }
@@ -454,11 +454,11 @@ namespace Obrotro.Portica
 
             SetUsernameDomainInConfigurationManager(username, domain);
 
-            PrintManager.Instance.NotifyConsoleLogon(UserSid);
-            PrintManager.Instance.NotifyUserLogon(SessionId, UserTokenHandle);
+            Singleton<PrintManager>.Instance.NotifyConsoleLogon(UserSid);
+            Singleton<PrintManager>.Instance.NotifyUserLogon(SessionId, UserTokenHandle);
 
-            StateManager.Instance.NotifyConsoleLogon(UserSid);
-            SessionManager.Instance.SetConsoleSessionReadyEvent();
+            Singleton<StateManager>.Instance.NotifyConsoleLogon(UserSid);
+            Singleton<SessionManager>.Instance.SetConsoleSessionReadyEvent();
 
             ConnectionDetails connectionDetails = this.BuildConsoleConnectionDetails();
 
@@ -466,7 +466,7 @@ namespace Obrotro.Portica
 
             try
             {
-                brokerAgentValidationResult = BrokerAgentFacade.Instance.BrokerAgentValidateConnection(connectionDetails);
+                brokerAgentValidationResult = Singleton<BrokerAgentFacade>.Instance.BrokerAgentValidateConnection(connectionDetails);
             }
             catch (COMException ex)
             {
@@ -503,7 +503,7 @@ namespace Obrotro.Portica
 
             SessionParametersSetSessionKey();
             SessionParametersSetProtocol(Obrotro.Ica.Protocol.ConsoleIca);
-            SessionParametersSetSessionState(Obrotro.Ica.Session_State.ICA_SESSION_ACTIVE);
+            SessionParametersSetSessionState(Obrotro.Ica.Session_State.Active);
 
             SessionParametersSetUserInfo();
             SessionParametersSetConsoleInfo();
@@ -514,12 +514,12 @@ namespace Obrotro.Portica
 
             if (reconnect)
             {
-                BrokerAgentFacade.Instance.NotifyReconnect(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyReconnect(SessionKey, SessionId);
             }
             else
             {
-                BrokerAgentFacade.Instance.NotifyLogon(SessionKey, SessionId);
-                BrokerAgentFacade.Instance.NotifyLogonComplete(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogon(SessionKey, SessionId);
+                Singleton<BrokerAgentFacade>.Instance.NotifyLogonComplete(SessionKey, SessionId);
             }
 
             trace.Exit();

@@ -32,6 +32,7 @@ namespace Obrotro.StackControlCallback
         /// Application stops running.
         /// </summary>
         AppEvent_AppKilled,
+        AppEvent_RSAppReady = AppEvent_AppLaunch,
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]

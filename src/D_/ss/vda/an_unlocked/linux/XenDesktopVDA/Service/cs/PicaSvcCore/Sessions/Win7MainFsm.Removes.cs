@@ -102,7 +102,7 @@ namespace Obrotro.Portica
 					ft.Except(e);
 				}
 
-				SessionParametersSetProtocol(Protocol.CONSOLE);
+				SessionParametersSetProtocol(Protocol.Console);
 				SessionParametersSetSessionState(Session_State.Connect);
 
 				// Notify broker agent
@@ -152,7 +152,7 @@ namespace Obrotro.Portica
                         ft.Except(e);
 						SessionParametersSetSessionKey();
 
-						SessionParametersSetProtocol(Protocol.ICA);
+						SessionParametersSetProtocol(Protocol.Ica);
 						SessionParametersSetSessionState(Session_State.Connect);
                         SessionParametersSetUserInfo();
                         SessionParametersSetRemoteConsoleInfo();

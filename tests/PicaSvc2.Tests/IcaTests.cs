@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Microsoft.Win32;
+using Obrotro.Portica;
+using Obrotro.Portica.Base;
+using Obrotro.Portica.Configuration;
+using Obrotro.Portica.ICA;
+using Obrotro.Portica.Interop;
+using Obrotro.Utils.Kernel32;
+using Xunit;
+
+namespace PicaSvc2.Tests
+{
+    /// <summary>
+    /// ICA listening and connections, through StackManager and its IcaListener as SessionManager drives them.
+    /// The ICA driver stand-in listens on 127.0.0.1 at the policy's ICA port (a free port here, set in the
+    /// policy registry), and a TcpClient plays the ICA client: its first lines are its data and credentials.
+    /// </summary>
+    public class IcaTests : IDisposable
+    {
+        private const int Wait = 10000;
+        private const string PolicyKey = @"SOFTWARE\Policies\Obrotro\ICA\ICAPolicies";
+        private const string PortValue = "IcaListenerPortNumber";
+        private const string PorticaKey = @"SOFTWARE\Obrotro\Portica";
+        private const string AutoListenValue = "AutoListenDebugModeSelected";
+
+        private readonly int _port;
+        private readonly SessionManager _sessionManager;
+        private readonly List<TestClient> _clients = new List<TestClient>();
+
+        public IcaTests()
+        {
+            _port = FreePort();
+            // DEBUG
+            Trace.Listeners.Add(new TextWriterTraceListener("/tmp/ica_trace.log"));
+            Trace.AutoFlush = true;
+            Obrotro.Utils.Diagnostics.FunctionTrace.MaxLevel = Obrotro.Utils.Diagnostics.FunctionTraceLevel.Verbose;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey))
+            {
+                key.SetValue(PortValue, _port, RegistryValueKind.DWord);
+            }
+            // Auto-listen debug mode: no broker validates the connection (PorticaService reads it once, so forget its answer).
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PorticaKey))
+            {
+                key.SetValue(AutoListenValue, 1, RegistryValueKind.DWord);
+            }
+            ForgetAutoListenDebugMode();
+
+            WtsSessionTable.Reset();
+            WtsSessionTable.SetState(WtsSessionTable.ConsoleSessionId, WTS_CONNECTSTATE_CLASS.WTSConnected);
+            Singleton<ConfigurationManager>.Instance.Initialize();
+            HotCache hotCache = Singleton<HotCache>.Instance;
+            _sessionManager = Singleton<SessionManager>.Instance;
+            _sessionManager.Initialize();
+            _sessionManager.InitializeWinFsmForLoggedOnExistingSessions();
+            _sessionManager.SetPorticaReadyEvent();
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                foreach (TestClient client in _clients)
+                {
+                    client.Dispose();
+                }
+                _sessionManager.Shutdown();
+            }
+            finally
+            {
+                Singleton<SessionManager>.Release();
+                WtsSessionTable.Reset();
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PolicyKey, true))
+                {
+                    if (key != null)
+                    {
+                        key.DeleteValue(PortValue, false);
+                    }
+                }
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PorticaKey, true))
+                {
+                    if (key != null)
+                    {
+                        key.DeleteValue(AutoListenValue, false);
+                    }
+                }
+                ForgetAutoListenDebugMode();
+            }
+        }
+
+        private static void ForgetAutoListenDebugMode()
+        {
+            typeof(PorticaService).GetField("_bIsAutoListenDebugModeSelectedAlreadyCalled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            typeof(PorticaService).GetField("_bIsAutoListenDebugModeSelected", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        }
+
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private static StackManager Stack
+        {
+            get { return Singleton<StackManager>.Instance; }
+        }
+
+        // Connect a client that sends its first lines, and wait until the service has accepted it.
+        private TestClient Connect(params string[] hello)
+        {
+            TestClient client = new TestClient(_port);
+            _clients.Add(client);
+            client.Send(hello);
+            client.Send("");
+            Assert.Equal("accepted", client.ReadLine());
+            return client;
+        }
+
+        private static IcaSession WaitForSession(Func<IcaSession, bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < Wait)
+            {
+                using (LockedItem<IcaSession> item = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
+                {
+                    if (item != null && item.Item != null && condition(item.Item))
+                    {
+                        return item.Item;
+                    }
+                }
+                Thread.Sleep(20);
+            }
+            return null;
+        }
+
+        private static void AssertReaches(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < Wait)
+            {
+                Thread.Sleep(20);
+            }
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void Listener_AcceptsLoopbackClient_WhoseDataAndCredentialsReachTheStack()
+        {
+            Assert.True(Stack.StartListeners(true));
+            Assert.Equal(StackManager.StackState.Listening, Stack.State);
+
+            Connect("name=testclient", "resolution=1280x1024", "user=alice", "domain=LAB", "password=s3cret");
+            IcaSession session = WaitForSession(s => s.SessionInitialized || s.ID != 0);
+            Assert.NotNull(session);
+            Assert.Equal(IPAddress.Loopback, session.RemoteIPAddr);
+
+            PICADDAPI_CONFIG config = new PICADDAPI_CONFIG();
+            Assert.True(session.Stack.GetClientData(ref config));
+            Assert.Equal("testclient", config.ClientName);
+            Assert.Equal(1280u, config.HorizontalRes);
+            Assert.Equal(1024u, config.VerticalRes);
+            Assert.Equal(IPAddress.Loopback, config.ClientSockAddress.IPAddress);
+
+            ClientCredentials credentials;
+            Assert.True(session.Stack.GetCredentials(out credentials, config));
+            using (credentials)
+            using (UnmanagedBuffer password = new UnmanagedBuffer(credentials.PassSize, null))
+            {
+                Assert.Equal("alice", credentials.UserName);
+                Assert.Equal("LAB", credentials.DomainName);
+                Assert.True(credentials.GetClearTextPassword(password));
+                Assert.Equal("s3cret", Marshal.PtrToStringUni(password.Address));
+            }
+        }
+
+        [Theory]
+        [InlineData(null, (int)BROKENCLASS.Unexpected)]
+        [InlineData("disconnect", (int)BROKENCLASS.Disconnect)]
+        public void DroppedConnection_RaisesIcaDisconnectWithItsReason(string lastLine, int expected)
+        {
+            List<BROKENCLASS> reasons = new List<BROKENCLASS>();
+            Stack.IcaDisconnect += args => { lock (reasons) { reasons.Add(args.Reason); } };
+            Assert.True(Stack.StartListeners(true));
+
+            TestClient client = Connect("name=testclient", "user=alice", "domain=LAB", "password=s3cret");
+            Assert.NotNull(WaitForSession(s => s.ID != 0));
+            if (lastLine != null)
+            {
+                client.Send(lastLine);
+            }
+            else
+            {
+                client.Dispose();
+            }
+
+            AssertReaches(() => { lock (reasons) { return reasons.Count > 0; } });
+            lock (reasons)
+            {
+                Assert.Equal((BROKENCLASS)expected, reasons[0]);
+            }
+        }
+    }
+
+    /// <summary>A line-based ICA client over loopback TCP, with bounded reads.</summary>
+    internal sealed class TestClient : IDisposable
+    {
+        private readonly TcpClient _tcp;
+        private readonly StreamReader _reader;
+        private readonly StreamWriter _writer;
+
+        public TestClient(int port)
+        {
+            _tcp = new TcpClient();
+            _tcp.Connect(IPAddress.Loopback, port);
+            _tcp.ReceiveTimeout = 10000;
+            NetworkStream stream = _tcp.GetStream();
+            _reader = new StreamReader(stream);
+            _writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+        }
+
+        public void Send(params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                _writer.WriteLine(line);
+            }
+        }
+
+        // The next line from the service, or null at end of stream.
+        public string ReadLine()
+        {
+            return _reader.ReadLine();
+        }
+
+        // Read lines until one starts with prefix; returns it (or null at end of stream).
+        public string ReadUntil(string prefix)
+        {
+            string line;
+            while ((line = _reader.ReadLine()) != null && !line.StartsWith(prefix))
+            {
+            }
+            return line;
+        }
+
+        public void Dispose()
+        {
+            _tcp.Close();
+        }
+    }
+}
