@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Threading;
 using Microsoft.Win32;
 using Obrotro.Portica;
@@ -39,7 +40,7 @@ namespace PicaSvc2.Tests
         {
             _port = FreePort();
             // DEBUG
-            Trace.Listeners.Add(new TextWriterTraceListener("/tmp/ica_trace.log"));
+            if (Trace.Listeners["icadbg"] == null) Trace.Listeners.Add(new TextWriterTraceListener("/tmp/ica_trace.log", "icadbg"));
             Trace.AutoFlush = true;
             Obrotro.Utils.Diagnostics.FunctionTrace.MaxLevel = Obrotro.Utils.Diagnostics.FunctionTraceLevel.Verbose;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey))
@@ -67,11 +68,11 @@ namespace PicaSvc2.Tests
         {
             try
             {
+                _sessionManager.Shutdown();
                 foreach (TestClient client in _clients)
                 {
                     client.Dispose();
                 }
-                _sessionManager.Shutdown();
             }
             finally
             {
@@ -181,6 +182,55 @@ namespace PicaSvc2.Tests
                 Assert.True(credentials.GetClearTextPassword(password));
                 Assert.Equal("s3cret", Marshal.PtrToStringUni(password.Address));
             }
+        }
+
+        [Fact]
+        public void AcrCookieIssuedAtLogon_IsAcceptedOnReconnect_AndAWrongOneRefused()
+        {
+            Assert.True(Stack.StartListeners(true));
+            TestClient first = Connect("name=testclient", "user=alice", "domain=", "password=s3cret");
+            Assert.NotNull(WaitForSession(s => s.ID != 0));
+            WinBaseFsm console = _sessionManager.RetrieveWinFsm(WtsSessionTable.ConsoleSessionId);
+            AssertReaches(() => console.CurrentStateName == "RemoteConsoleLoggedOut");
+
+            WtsSessionTable.Logon(WtsSessionTable.ConsoleSessionId, "alice", "");
+            _sessionManager.OnSessionChange(Change(SessionChangeReason.SessionLogon, WtsSessionTable.ConsoleSessionId));
+            string cookie = first.ReadUntil("cookie=");
+            Assert.NotNull(cookie);
+
+            // The user locks the session, then the connection drops: the stack listens for the client's reconnection.
+            _sessionManager.OnSessionChange(Change(SessionChangeReason.SessionLock, WtsSessionTable.ConsoleSessionId));
+            AssertReaches(() => console.CurrentStateName == "RemoteConsoleLocked");
+            first.Dispose();
+            AssertReaches(() => console.CurrentStateName == "ConsoleLocked" && Stack.ListenType == StackManager.ListenSubstate.Acr);
+
+            // With the cookie issued at logon the console's machine takes the reconnection as an auto client reconnection
+            // (and the client gets a new cookie).
+            TestClient right = Connect("name=testclient", cookie);
+            AssertReaches(() => console.CurrentStateName == "RemoteConsoleReconnectLocked");
+            Assert.True(IsAcrConnection(console));
+            string renewed = right.ReadUntil("cookie=");
+            Assert.NotNull(renewed);
+            Assert.NotEqual(cookie, renewed);
+            right.Dispose();
+            AssertReaches(() => console.CurrentStateName == "ConsoleLocked" && Stack.ListenType == StackManager.ListenSubstate.Acr);
+
+            // With a wrong cookie it is a plain reconnection to the locked console.
+            Connect("name=testclient", "cookie=" + new string('0', 64));
+            AssertReaches(() => console.CurrentStateName == "RemoteConsoleReconnectLocked");
+            Assert.False(IsAcrConnection(console));
+        }
+
+        // The ACR decision the session machine took for the current connection.
+        private static bool IsAcrConnection(WinBaseFsm fsm)
+        {
+            return (bool)typeof(WinBaseFsm).GetField("_bAcrConnection", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fsm);
+        }
+
+        private static SessionChangeDescription Change(SessionChangeReason reason, int sessionId)
+        {
+            return (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
+                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { reason, sessionId }, null);
         }
 
         [Theory]

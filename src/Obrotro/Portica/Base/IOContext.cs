@@ -1,33 +1,22 @@
 namespace Obrotro.Portica.Base
 {
     /// <summary>
-    /// The state of one I/O on a pipe connection: the connection, and for a read the frame being filled
-    /// (first the 4-byte length, then the payload) and the message buffer the reader passed.
+    /// The state of one I/O on a pipe connection: for a read, the frame being filled (first the 4-byte
+    /// length, then the payload) and the message buffer the reader passed.
     /// </summary>
     public class IOContext
     {
         #region Data Members
         private const int LengthPrefixSize = 4;
-
-        private readonly NPServerConnection _connection;
         #endregion
         #region Constructors
-        internal IOContext(NPServerConnection connection, Message message)
+        internal IOContext(Message message)
         {
-            _connection = connection;
             Message = message;
             Buffer = new byte[LengthPrefixSize];
         }
         #endregion
         #region Properties
-        public NPServerConnection Connection
-        {
-            get
-            {
-                return (_connection);
-            }
-        }
-
         internal Message Message { get; private set; }
 
         internal byte[] Buffer { get; private set; }

@@ -40,15 +40,6 @@ namespace Obrotro.Portica.Base
             _pipeSecurity = pipeSecurity;
         }
         #endregion
-        #region Public Properties
-        public string PipeName
-        {
-            get
-            {
-                return (_pipeName);
-            }
-        }
-        #endregion
         #region Public Methods
         /// <summary>
         /// Starts accepting clients, with the given number of pipe instances waiting at any time.
@@ -115,6 +106,14 @@ namespace Obrotro.Portica.Base
         }
         #endregion
         #region Internal Methods
+        internal string PipeName
+        {
+            get
+            {
+                return (_pipeName);
+            }
+        }
+
         internal IOCompletionPort IOCompletionPort
         {
             get

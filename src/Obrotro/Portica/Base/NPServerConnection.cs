@@ -59,7 +59,7 @@ namespace Obrotro.Portica.Base
         /// </summary>
         public void ReadMessage(Message buffer)
         {
-            BeginRead(new IOContext(this, buffer));
+            BeginRead(new IOContext(buffer));
         }
 
         /// <summary>
@@ -83,21 +83,13 @@ namespace Obrotro.Portica.Base
         }
         #endregion
         #region Internal Methods
-        internal NPServer NPServer
-        {
-            get
-            {
-                return (_npServer);
-            }
-        }
-
         /// <summary>
         /// Called on a worker thread once the server has accepted the client on this pipe instance.
         /// </summary>
         internal void Connected(NamedPipeServerStream pipe)
         {
             _pipe = pipe;
-            OnConnectedIO(new IOContext(this, null));
+            OnConnectedIO(new IOContext(null));
         }
 
         /// <summary>

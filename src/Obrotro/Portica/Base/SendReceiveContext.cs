@@ -10,15 +10,13 @@ namespace Obrotro.Portica.Base
     {
         #region Data Members
         private readonly int _linkedId;
-        private readonly Message _messageToSend;
         private readonly ManualResetEvent _synchronizer = new ManualResetEvent(false);
         private Message _messageToReceive;
         #endregion
         #region Constructors
-        public SendReceiveContext(int linkedId, Message messageToSend)
+        public SendReceiveContext(int linkedId)
         {
             _linkedId = linkedId;
-            _messageToSend = messageToSend;
         }
         #endregion
         #region Public Properties
@@ -27,14 +25,6 @@ namespace Obrotro.Portica.Base
             get
             {
                 return (_linkedId);
-            }
-        }
-
-        public Message MessageToSend
-        {
-            get
-            {
-                return (_messageToSend);
             }
         }
 

@@ -41,7 +41,7 @@ namespace Obrotro.Portica.Base
                 while (linkedId == 0 || _contexts.ContainsKey(linkedId));
 
                 messageToSend.LinkedId = linkedId;
-                sendReceiveContext = new SendReceiveContext(linkedId, messageToSend);
+                sendReceiveContext = new SendReceiveContext(linkedId);
                 _contexts.Add(linkedId, sendReceiveContext);
             }
 
