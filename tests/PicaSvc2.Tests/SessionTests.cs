@@ -230,13 +230,15 @@ namespace PicaSvc2.Tests
         [Fact]
         public void BrokerAgentEnumerateSessionKeys_ReportsTheLoggedOnSession()
         {
+            // The broker agent's IStackControl call, run in process (COM activation is Windows-only).
+            StackControl stackControl = new StackControl();
             WinBaseFsm console = _sessionManager.RetrieveWinFsm(ConsoleId);
-            Assert.DoesNotContain(console.SessionKey.ToString(), Singleton<BrokerAgentFacade>.Instance.EnumerateSessionKeys());
+            Assert.DoesNotContain(console.SessionKey.ToString(), stackControl.EnumerateSessionKeys());
 
             Logon(ConsoleId, "alice");
             AssertReaches(console, "ConsoleLoggedOn");
 
-            Assert.Equal(new[] { console.SessionKey.ToString() }, Singleton<BrokerAgentFacade>.Instance.EnumerateSessionKeys());
+            Assert.Equal(new[] { console.SessionKey.ToString() }, stackControl.EnumerateSessionKeys());
         }
     }
 }
