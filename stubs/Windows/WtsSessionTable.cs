@@ -1,5 +1,6 @@
 // Stand-in for the Windows session manager (terminal services): the table of Windows sessions behind the
-// wtsapi32 stand-in. It starts with the machine's console session (id 1, "Console", active, nobody logged on).
+// wtsapi32 stand-in. It starts with the machine's console session (id 1, "Console", the active console session,
+// nobody logged on: WTSConnected, at the logon screen, as Windows reports it; a logon makes it WTSActive).
 // It is changed only by the SCM stand-in's commands (Logon, Logoff, Disconnect, Connect, Remove, SetState,
 // SetClient) and by the service's own WTS calls (WTSLogoffSession, WTSDisconnectSession).
 using System;
@@ -45,7 +46,7 @@ namespace Obrotro.Portica.Interop
             Reset();
         }
 
-        /// <summary>Back to the machine's start: the console session alone, active, nobody logged on.</summary>
+        /// <summary>Back to the machine's start: the console session alone, at the logon screen, nobody logged on.</summary>
         public static void Reset()
         {
             lock (_lock)
@@ -61,7 +62,7 @@ namespace Obrotro.Portica.Interop
             {
                 SessionId = ConsoleSessionId,
                 WinStationName = ConsoleWinStationName,
-                State = WTS_CONNECTSTATE_CLASS.WTSActive
+                State = WTS_CONNECTSTATE_CLASS.WTSConnected
             };
         }
 
@@ -138,7 +139,7 @@ namespace Obrotro.Portica.Interop
 
         /// <summary>
         /// The user of a session logs off. A remote session ends; the console session goes back to the logon screen
-        /// (active, nobody logged on). Returns false when the session does not exist.
+        /// (nobody logged on). Returns false when the session does not exist.
         /// </summary>
         public static bool Logoff(int sessionId)
         {

@@ -34,15 +34,11 @@ namespace PicaSvc2.Tests
 
         private readonly int _port;
         private readonly SessionManager _sessionManager;
-        private readonly List<TestClient> _clients = new List<TestClient>();
+        private readonly List<IcaTestClient> _clients = new List<IcaTestClient>();
 
         public IcaTests()
         {
             _port = FreePort();
-            // DEBUG
-            if (Trace.Listeners["icadbg"] == null) Trace.Listeners.Add(new TextWriterTraceListener("/tmp/ica_trace.log", "icadbg"));
-            Trace.AutoFlush = true;
-            Obrotro.Utils.Diagnostics.FunctionTrace.MaxLevel = Obrotro.Utils.Diagnostics.FunctionTraceLevel.Verbose;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey))
             {
                 key.SetValue(PortValue, _port, RegistryValueKind.DWord);
@@ -55,7 +51,6 @@ namespace PicaSvc2.Tests
             ForgetAutoListenDebugMode();
 
             WtsSessionTable.Reset();
-            WtsSessionTable.SetState(WtsSessionTable.ConsoleSessionId, WTS_CONNECTSTATE_CLASS.WTSConnected);
             Singleton<ConfigurationManager>.Instance.Initialize();
             HotCache hotCache = Singleton<HotCache>.Instance;
             _sessionManager = Singleton<SessionManager>.Instance;
@@ -69,7 +64,7 @@ namespace PicaSvc2.Tests
             try
             {
                 _sessionManager.Shutdown();
-                foreach (TestClient client in _clients)
+                foreach (IcaTestClient client in _clients)
                 {
                     client.Dispose();
                 }
@@ -93,6 +88,8 @@ namespace PicaSvc2.Tests
                     }
                 }
                 ForgetAutoListenDebugMode();
+                // What the service published for the sessions (PolicyWriter).
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro\ICA", false);
             }
         }
 
@@ -117,9 +114,9 @@ namespace PicaSvc2.Tests
         }
 
         // Connect a client that sends its first lines, and wait until the service has accepted it.
-        private TestClient Connect(params string[] hello)
+        private IcaTestClient Connect(params string[] hello)
         {
-            TestClient client = new TestClient(_port);
+            IcaTestClient client = new IcaTestClient(_port);
             _clients.Add(client);
             client.Send(hello);
             client.Send("");
@@ -155,13 +152,15 @@ namespace PicaSvc2.Tests
         }
 
         [Fact]
-        public void Listener_AcceptsLoopbackClient_WhoseDataAndCredentialsReachTheStack()
+        public void Listener_AcceptsLoopbackClient_WhoseDataAndCredentialsReachTheStack_AndItsDropRaisesIcaDisconnect()
         {
+            List<BROKENCLASS> reasons = new List<BROKENCLASS>();
+            Stack.IcaDisconnect += args => { lock (reasons) { reasons.Add(args.Reason); } };
             Assert.True(Stack.StartListeners(true));
             Assert.Equal(StackManager.StackState.Listening, Stack.State);
 
-            Connect("name=testclient", "resolution=1280x1024", "user=alice", "domain=LAB", "password=s3cret");
-            IcaSession session = WaitForSession(s => s.SessionInitialized || s.ID != 0);
+            IcaTestClient client = Connect("name=testclient", "resolution=1280x1024", "user=alice", "domain=LAB", "password=s3cret");
+            IcaSession session = WaitForSession(s => s.ID != 0);
             Assert.NotNull(session);
             Assert.Equal(IPAddress.Loopback, session.RemoteIPAddr);
 
@@ -182,17 +181,26 @@ namespace PicaSvc2.Tests
                 Assert.True(credentials.GetClearTextPassword(password));
                 Assert.Equal("s3cret", Marshal.PtrToStringUni(password.Address));
             }
+
+            // The client goes away without a word: an unexpected break.
+            client.Dispose();
+            AssertReaches(() => { lock (reasons) { return reasons.Count > 0; } });
+            lock (reasons)
+            {
+                Assert.Equal(BROKENCLASS.Unexpected, reasons[0]);
+            }
         }
 
         [Fact]
         public void AcrCookieIssuedAtLogon_IsAcceptedOnReconnect_AndAWrongOneRefused()
         {
             Assert.True(Stack.StartListeners(true));
-            TestClient first = Connect("name=testclient", "user=alice", "domain=", "password=s3cret");
+            IcaTestClient first = Connect("name=testclient", "user=alice", "domain=", "password=s3cret");
             Assert.NotNull(WaitForSession(s => s.ID != 0));
             WinBaseFsm console = _sessionManager.RetrieveWinFsm(WtsSessionTable.ConsoleSessionId);
             AssertReaches(() => console.CurrentStateName == "RemoteConsoleLoggedOut");
 
+            // (A local account: no domain. A DOMAIN\user has no identity under Mono for IcaSession.SetDisconnectEventForUser.)
             WtsSessionTable.Logon(WtsSessionTable.ConsoleSessionId, "alice", "");
             _sessionManager.OnSessionChange(Change(SessionChangeReason.SessionLogon, WtsSessionTable.ConsoleSessionId));
             string cookie = first.ReadUntil("cookie=");
@@ -206,7 +214,7 @@ namespace PicaSvc2.Tests
 
             // With the cookie issued at logon the console's machine takes the reconnection as an auto client reconnection
             // (and the client gets a new cookie).
-            TestClient right = Connect("name=testclient", cookie);
+            IcaTestClient right = Connect("name=testclient", cookie);
             AssertReaches(() => console.CurrentStateName == "RemoteConsoleReconnectLocked");
             Assert.True(IsAcrConnection(console));
             string renewed = right.ReadUntil("cookie=");
@@ -216,9 +224,19 @@ namespace PicaSvc2.Tests
             AssertReaches(() => console.CurrentStateName == "ConsoleLocked" && Stack.ListenType == StackManager.ListenSubstate.Acr);
 
             // With a wrong cookie it is a plain reconnection to the locked console.
-            Connect("name=testclient", "cookie=" + new string('0', 64));
+            IcaTestClient wrong = Connect("name=testclient", "cookie=" + new string('0', 64));
             AssertReaches(() => console.CurrentStateName == "RemoteConsoleReconnectLocked");
             Assert.False(IsAcrConnection(console));
+
+            // The client ends the session itself: a disconnect, after which the service closes the connection.
+            List<BROKENCLASS> reasons = new List<BROKENCLASS>();
+            Stack.IcaDisconnect += args => { lock (reasons) { reasons.Add(args.Reason); } };
+            wrong.Send("disconnect");
+            Assert.Equal("disconnected", wrong.ReadUntil("disconnected"));
+            lock (reasons)
+            {
+                Assert.Equal(new[] { BROKENCLASS.Disconnect }, reasons.ToArray());
+            }
         }
 
         // The ACR decision the session machine took for the current connection.
@@ -232,43 +250,16 @@ namespace PicaSvc2.Tests
             return (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { reason, sessionId }, null);
         }
-
-        [Theory]
-        [InlineData(null, (int)BROKENCLASS.Unexpected)]
-        [InlineData("disconnect", (int)BROKENCLASS.Disconnect)]
-        public void DroppedConnection_RaisesIcaDisconnectWithItsReason(string lastLine, int expected)
-        {
-            List<BROKENCLASS> reasons = new List<BROKENCLASS>();
-            Stack.IcaDisconnect += args => { lock (reasons) { reasons.Add(args.Reason); } };
-            Assert.True(Stack.StartListeners(true));
-
-            TestClient client = Connect("name=testclient", "user=alice", "domain=LAB", "password=s3cret");
-            Assert.NotNull(WaitForSession(s => s.ID != 0));
-            if (lastLine != null)
-            {
-                client.Send(lastLine);
-            }
-            else
-            {
-                client.Dispose();
-            }
-
-            AssertReaches(() => { lock (reasons) { return reasons.Count > 0; } });
-            lock (reasons)
-            {
-                Assert.Equal((BROKENCLASS)expected, reasons[0]);
-            }
-        }
     }
 
     /// <summary>A line-based ICA client over loopback TCP, with bounded reads.</summary>
-    internal sealed class TestClient : IDisposable
+    internal sealed class IcaTestClient : IDisposable
     {
         private readonly TcpClient _tcp;
         private readonly StreamReader _reader;
         private readonly StreamWriter _writer;
 
-        public TestClient(int port)
+        public IcaTestClient(int port)
         {
             _tcp = new TcpClient();
             _tcp.Connect(IPAddress.Loopback, port);

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using Microsoft.Win32;
 using Obrotro.Portica;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Configuration;
@@ -29,7 +30,6 @@ namespace PicaSvc2.Tests
         public SessionTests()
         {
             WtsSessionTable.Reset();
-            WtsSessionTable.SetState(ConsoleId, WTS_CONNECTSTATE_CLASS.WTSConnected);
 
             // PorticaService.OnStart's order: configuration, hot cache, then SessionManager.
             Singleton<ConfigurationManager>.Instance.Initialize();
@@ -53,6 +53,8 @@ namespace PicaSvc2.Tests
             {
                 Singleton<SessionManager>.Release();
                 WtsSessionTable.Reset();
+                // What the service published for the sessions (PolicyWriter).
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro\ICA", false);
             }
         }
 
