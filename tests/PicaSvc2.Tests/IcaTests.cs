@@ -88,8 +88,9 @@ namespace PicaSvc2.Tests
                     }
                 }
                 ForgetAutoListenDebugMode();
-                // What the service published for the sessions (PolicyWriter).
+                // What the service published for the sessions (PolicyWriter) and for policy filtering (FilterEvidence).
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro\ICA", false);
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\Obrotro\Portica\Policy", false);
             }
         }
 
