@@ -11,21 +11,70 @@ using Xunit;
 namespace PicaSvc2.Tests
 {
     /// <summary>
-    /// The service's start and stop, as the SCM stand-in runs them: Service.Main under Mono's ServiceBase.RunService hook,
-    /// then OnStart, then OnStop.
+    /// The service as the SCM stand-in runs it: Service.Main under Mono's ServiceBase.RunService hook, which hands the
+    /// service over to be started (OnStart); Dispose stops it (OnStop). Used as a class fixture by the agents' job tests.
     /// </summary>
-    public class ServiceTests
+    public sealed class RunningService : IDisposable
     {
-        private const string XteKey = @"SOFTWARE\Obrotro\XTEConfig";
+        private static System.ServiceProcess.ServiceBase _handedOver;
 
-        private static System.ServiceProcess.ServiceBase _started;
+        public RunningService()
+        {
+            FieldInfo hook = typeof(System.ServiceProcess.ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+            hook.SetValue(null, Delegate.CreateDelegate(hook.FieldType, typeof(RunningService).GetMethod("RunServices", BindingFlags.Static | BindingFlags.NonPublic)));
+            try
+            {
+                ReturnCode = Main();
+                Service = _handedOver;
+            }
+            finally
+            {
+                hook.SetValue(null, null);
+                _handedOver = null;
+            }
+        }
+
+        public System.ServiceProcess.ServiceBase Service { get; private set; }
+
+        public int ReturnCode { get; private set; }
+
+        /// <summary>Service.Main, the process's entry point.</summary>
+        public static int Main(params string[] args)
+        {
+            return (int)typeof(PorticaService).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        }
 
         private static void RunServices(System.ServiceProcess.ServiceBase[] services)
         {
-            _started = services[0];
-            typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(_started, new object[] { new string[0] });
+            _handedOver = services[0];
+            Call(_handedOver, "OnStart", new object[] { new string[0] });
         }
+
+        /// <summary>Calls one of the service's On* methods, as the SCM does.</summary>
+        public object Call(string method, params object[] args)
+        {
+            return Call(Service, method, args);
+        }
+
+        private static object Call(System.ServiceProcess.ServiceBase service, string method, object[] args)
+        {
+            return typeof(System.ServiceProcess.ServiceBase).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+        }
+
+        public void Dispose()
+        {
+            if (Service != null)
+            {
+                Call("OnStop");
+                Service = null;
+            }
+        }
+    }
+
+    /// <summary>The service's start and stop, as the SCM stand-in runs them.</summary>
+    public class ServiceTests
+    {
+        private const string XteKey = @"SOFTWARE\Obrotro\XTEConfig";
 
         private static bool PipeAnswers(string name)
         {
@@ -50,26 +99,23 @@ namespace PicaSvc2.Tests
             Directory.CreateDirectory(root);
             string conf = Path.Combine(root, @"conf\httpd.conf");
             File.WriteAllText(conf, "Listen 1\n<VirtualHost *:1>\n");
-            FieldInfo hook = typeof(System.ServiceProcess.ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
             try
             {
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(XteKey))
                 {
                     key.SetValue("ServerRootPath", root);
                 }
-                hook.SetValue(null, Delegate.CreateDelegate(hook.FieldType, typeof(ServiceTests).GetMethod("RunServices", BindingFlags.Static | BindingFlags.NonPublic)));
 
-                int returnCode = (int)typeof(PorticaService).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
-
-                Assert.Equal(0, returnCode);
-                Assert.IsType<PorticaService>(_started);
-                ManualResetEvent ready = (ManualResetEvent)typeof(SessionManager).GetField("_porticaReadyEvent", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .GetValue(Singleton<SessionManager>.Instance);
-                Assert.True(ready.WaitOne(0));
-                Assert.StartsWith("Console", Singleton<SessionManager>.Instance.RetrieveWinFsm(1).CurrentStateName);
-                Assert.True(PipeAnswers("CtxPicaSvcConfig"));
-
-                typeof(System.ServiceProcess.ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_started, null);
+                using (RunningService running = new RunningService())
+                {
+                    Assert.Equal(0, running.ReturnCode);
+                    Assert.IsType<PorticaService>(running.Service);
+                    ManualResetEvent ready = (ManualResetEvent)typeof(SessionManager).GetField("_porticaReadyEvent", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .GetValue(Singleton<SessionManager>.Instance);
+                    Assert.True(ready.WaitOne(0));
+                    Assert.StartsWith("Console", Singleton<SessionManager>.Instance.RetrieveWinFsm(1).CurrentStateName);
+                    Assert.True(PipeAnswers("CtxPicaSvcConfig"));
+                }
 
                 Assert.False(PipeAnswers("CtxPicaSvcConfig"));
                 string pushed = File.ReadAllText(conf);
@@ -78,7 +124,6 @@ namespace PicaSvc2.Tests
             }
             finally
             {
-                hook.SetValue(null, null);
                 Registry.LocalMachine.DeleteSubKeyTree(XteKey, false);
                 Directory.Delete(root, true);
             }
