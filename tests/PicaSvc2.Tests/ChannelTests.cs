@@ -224,30 +224,31 @@ namespace PicaSvc2.Tests
             return request;
         }
 
-        private static MsgClientIdentity Identity(int sessionId)
+        internal static MsgClientIdentity Identity(int sessionId)
         {
             var identity = new MsgClientIdentity();
             identity.SessionId = sessionId;
             return identity;
         }
 
-        private static NamedPipeClientStream Connect(string pipeName)
+        internal static NamedPipeClientStream Connect(string pipeName)
         {
             var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
             client.Connect(Wait);
             return client;
         }
 
-        private static void Send(Stream client, Message message)
+        internal static void Send(Stream client, Message message)
         {
             byte[] frame = MessageSerializer.ToFrame(message);
             client.Write(frame, 0, frame.Length);
             client.Flush();
         }
 
-        private static Message Receive(Stream client)
+        /// <summary>The next message; one of a type the service does not receive is read into <paramref name="buffer"/>'s type.</summary>
+        internal static Message Receive(Stream client, Message buffer = null)
         {
-            Task<Message> read = Task.Run(() => MessageSerializer.ReadFrame(client, new Message()));
+            Task<Message> read = Task.Run(() => MessageSerializer.ReadFrame(client, buffer ?? new Message()));
             Assert.True(read.Wait(Wait), "no message within the wait");
             Assert.NotNull(read.Result);
             return read.Result;

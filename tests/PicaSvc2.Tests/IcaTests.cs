@@ -94,13 +94,13 @@ namespace PicaSvc2.Tests
             }
         }
 
-        private static void ForgetAutoListenDebugMode()
+        internal static void ForgetAutoListenDebugMode()
         {
             typeof(PorticaService).GetField("_bIsAutoListenDebugModeSelectedAlreadyCalled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             typeof(PorticaService).GetField("_bIsAutoListenDebugModeSelected", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

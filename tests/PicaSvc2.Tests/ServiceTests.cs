@@ -68,6 +68,8 @@ namespace PicaSvc2.Tests
                 Call("OnStop");
                 Service = null;
             }
+            // What the service published for its sessions (PolicyWriter).
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Obrotro\ICA", false);
         }
     }
 

@@ -58,14 +58,14 @@ namespace PicaSvc2.Tests
             }
         }
 
-        private static SessionChangeDescription Change(SessionChangeReason reason, int sessionId)
+        internal static SessionChangeDescription Change(SessionChangeReason reason, int sessionId)
         {
             // SessionChangeDescription has no public constructor (the SCM builds it).
             return (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { reason, sessionId }, null);
         }
 
-        private static void AssertReaches(WinBaseFsm fsm, string stateName)
+        internal static void AssertReaches(WinBaseFsm fsm, string stateName)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (fsm.CurrentStateName != stateName && watch.ElapsedMilliseconds < Wait)
@@ -94,7 +94,7 @@ namespace PicaSvc2.Tests
         }
 
         /// <summary>Runs <paramref name="action"/> and returns the function-trace lines written meanwhile.</summary>
-        private static List<string> Traced(Action action)
+        internal static List<string> Traced(Action action)
         {
             List<string> lines = new List<string>();
             TraceListener listener = new LineListener(lines);
@@ -139,7 +139,7 @@ namespace PicaSvc2.Tests
             }
         }
 
-        private static void AssertHandlerRan(List<string> lines, string handler)
+        internal static void AssertHandlerRan(List<string> lines, string handler)
         {
             Assert.Contains(lines, line => line.Contains("-> Win7MainFsm." + handler));
         }
