@@ -1,13 +1,12 @@
 // Stand-in for the broker agent's StackControlCallback COM coclass (CLSID 122CEBD5-E7B5-468E-9D3E-08DFC2C2818C),
 // which BrokerAgentFacade activates to call IStackControlCallback/2/3. No broker agent runs here.
-// Every call it receives is recorded (Calls) so that a test or a user can see what the service told the broker.
-// Notifications are only recorded. Questions only a broker can answer fail honestly: there is no published
+// Every call it receives is written to the trace, so that a user can see what the service told the broker.
+// Notifications are only traced. Questions only a broker can answer fail honestly: there is no published
 // application and no reverse-seamless application, and a connection cannot be validated (COMException
 // CO_E_SERVER_EXEC_FAILURE, as when the broker agent's server is not running).
 // Note: under Mono, Marshal.GetTypeFromCLSID throws PlatformNotSupportedException, so BrokerAgentFacade's
 // activation fails before it gets here; the class is reached in process (new StackControlCallback()).
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Obrotro.StackControlCallback
@@ -19,36 +18,9 @@ namespace Obrotro.StackControlCallback
     {
         private const int CO_E_SERVER_EXEC_FAILURE = unchecked((int)0x80080005);
 
-        private static readonly object _callsLock = new object();
-        private static readonly List<string> _calls = new List<string>();
-
-        /// <summary>The calls received so far, oldest first, as "Method(arg, arg, ...)".</summary>
-        public static string[] Calls
-        {
-            get
-            {
-                lock (_callsLock)
-                {
-                    return _calls.ToArray();
-                }
-            }
-        }
-
-        public static void ClearCalls()
-        {
-            lock (_callsLock)
-            {
-                _calls.Clear();
-            }
-        }
-
         private static void Record(string method, params object[] args)
         {
             string call = method + "(" + string.Join(", ", Array.ConvertAll(args, a => a == null ? "null" : a.ToString())) + ")";
-            lock (_callsLock)
-            {
-                _calls.Add(call);
-            }
             System.Diagnostics.Trace.WriteLine("StackControlCallback stand-in: " + call);
         }
 

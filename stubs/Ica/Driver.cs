@@ -52,16 +52,6 @@ namespace Obrotro.Utils.Kernel32
             get { return _name; }
         }
 
-        // The state of a device (for inspection), or null if the device does not exist.
-        internal static DeviceState GetDeviceState(string devicePath)
-        {
-            lock (_devices)
-            {
-                DeviceState state;
-                return _devices.TryGetValue(devicePath, out state) ? state : null;
-            }
-        }
-
         public bool Open()
         {
             lock (_devices)

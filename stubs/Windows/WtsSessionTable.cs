@@ -1,11 +1,10 @@
 // Stand-in for the Windows session manager (terminal services): the table of Windows sessions behind the
 // wtsapi32 stand-in. It starts with the machine's console session (id 1, "Console", the active console session,
 // nobody logged on: WTSConnected, at the logon screen, as Windows reports it; a logon makes it WTSActive).
-// It is changed only by the SCM stand-in's commands (Logon, Logoff, Disconnect, Connect, Remove, SetState,
-// SetClient) and by the service's own WTS calls (WTSLogoffSession, WTSDisconnectSession).
+// It is changed only by the SCM stand-in's commands (Logon) and by the service's own WTS calls (WTSLogoffSession,
+// WTSDisconnectSession); tests add sessions of their own (Add).
 using System;
 using System.Collections.Generic;
-using System.Net;
 
 namespace Obrotro.Portica.Interop
 {
@@ -22,8 +21,6 @@ namespace Obrotro.Portica.Interop
             public WTS_CONNECTSTATE_CLASS State;
             public string UserName = string.Empty;
             public string DomainName = string.Empty;
-            public string ClientName = string.Empty;
-            public IPAddress ClientAddress;
             public readonly List<string> Messages = new List<string>();
 
             public bool IsConsole
@@ -169,12 +166,6 @@ namespace Obrotro.Portica.Interop
             return SetState(sessionId, WTS_CONNECTSTATE_CLASS.WTSDisconnected);
         }
 
-        /// <summary>A disconnected session is connected again and active. Returns false when it does not exist.</summary>
-        public static bool Connect(int sessionId)
-        {
-            return SetState(sessionId, WTS_CONNECTSTATE_CLASS.WTSActive);
-        }
-
         /// <summary>Sets the connect state of a session. Returns false when it does not exist.</summary>
         public static bool SetState(int sessionId, WTS_CONNECTSTATE_CLASS state)
         {
@@ -190,37 +181,12 @@ namespace Obrotro.Portica.Interop
             }
         }
 
-        /// <summary>Sets the name and address of the client connected to a session. Returns false when it does not exist.</summary>
-        public static bool SetClient(int sessionId, string clientName, IPAddress clientAddress)
-        {
-            lock (_lock)
-            {
-                Session session;
-                if (!_sessions.TryGetValue(sessionId, out session))
-                {
-                    return false;
-                }
-                session.ClientName = clientName ?? string.Empty;
-                session.ClientAddress = clientAddress;
-                return true;
-            }
-        }
-
         /// <summary>Adds a session (for example a listener or a remote session before logon); replaces one with the same id.</summary>
         public static void Add(int sessionId, string winStationName, WTS_CONNECTSTATE_CLASS state)
         {
             lock (_lock)
             {
                 _sessions[sessionId] = new Session { SessionId = sessionId, WinStationName = winStationName, State = state };
-            }
-        }
-
-        /// <summary>Removes a session. Returns false when it does not exist.</summary>
-        public static bool Remove(int sessionId)
-        {
-            lock (_lock)
-            {
-                return _sessions.Remove(sessionId);
             }
         }
 

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Obrotro.Utils.Kernel32;
 
@@ -117,7 +116,7 @@ namespace Obrotro.Portica.Interop
         public static bool WTSQuerySessionClientName(IntPtr server, uint sessionId, out string clientName)
         {
             WtsSessionTable.Session session = Lookup(server, sessionId);
-            clientName = session == null ? null : session.ClientName;
+            clientName = session == null ? null : string.Empty;
             return session != null;
         }
 
@@ -153,21 +152,8 @@ namespace Obrotro.Portica.Interop
                 return false;
             }
 
-            IPAddress address = session.ClientAddress;
-            if (address == null)
-            {
-                clientAddress.AddressFamily = (uint)AddressType.Unspecified;
-            }
-            else if (address.AddressFamily == AddressFamily.InterNetwork)
-            {
-                clientAddress.AddressFamily = (uint)AddressType.InterNetwork;
-                Array.Copy(address.GetAddressBytes(), 0, clientAddress.Address, 2, 4);
-            }
-            else
-            {
-                clientAddress.AddressFamily = (uint)AddressType.InterNetworkV6;
-                Array.Copy(address.GetAddressBytes(), 0, clientAddress.Address, 0, 16);
-            }
+            // The table records no client for a session (an ICA client reaches the service through the ICA stack).
+            clientAddress.AddressFamily = (uint)AddressType.Unspecified;
             return true;
         }
 
