@@ -383,7 +383,7 @@ namespace Obrotro.Portica
 			{
 				try
 				{
-					using (var windowsIdentity = new System.Security.Principal.WindowsIdentity(UserTokenHandle))
+					using (var windowsIdentity = new WindowsIdentity(UserTokenHandle))
 					{
 						UserSid = windowsIdentity.User.ToString();
 					}
