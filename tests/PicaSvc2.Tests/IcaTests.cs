@@ -50,13 +50,7 @@ namespace PicaSvc2.Tests
             }
             ForgetAutoListenDebugMode();
 
-            WtsSessionTable.Reset();
-            Singleton<ConfigurationManager>.Instance.Initialize();
-            HotCache hotCache = Singleton<HotCache>.Instance;
-            _sessionManager = Singleton<SessionManager>.Instance;
-            _sessionManager.Initialize();
-            _sessionManager.InitializeWinFsmForLoggedOnExistingSessions();
-            _sessionManager.SetPorticaReadyEvent();
+            _sessionManager = SessionTests.StartSessionManager();
         }
 
         public void Dispose()

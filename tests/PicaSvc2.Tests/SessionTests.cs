@@ -29,15 +29,20 @@ namespace PicaSvc2.Tests
 
         public SessionTests()
         {
-            WtsSessionTable.Reset();
+            _sessionManager = StartSessionManager();
+        }
 
-            // PorticaService.OnStart's order: configuration, hot cache, then SessionManager.
+        /// <summary>SessionManager on a machine just started, in PorticaService.OnStart's order: configuration, hot cache, then SessionManager.</summary>
+        internal static SessionManager StartSessionManager()
+        {
+            WtsSessionTable.Reset();
             Singleton<ConfigurationManager>.Instance.Initialize();
             HotCache hotCache = Singleton<HotCache>.Instance;
-            _sessionManager = Singleton<SessionManager>.Instance;
-            _sessionManager.Initialize();
-            _sessionManager.InitializeWinFsmForLoggedOnExistingSessions();
-            _sessionManager.SetPorticaReadyEvent();
+            SessionManager sessionManager = Singleton<SessionManager>.Instance;
+            sessionManager.Initialize();
+            sessionManager.InitializeWinFsmForLoggedOnExistingSessions();
+            sessionManager.SetPorticaReadyEvent();
+            return sessionManager;
         }
 
         public void Dispose()
