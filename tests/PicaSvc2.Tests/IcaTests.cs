@@ -11,7 +11,6 @@ using System.Threading;
 using Microsoft.Win32;
 using Obrotro.Portica;
 using Obrotro.Portica.Base;
-using Obrotro.Portica.Configuration;
 using Obrotro.Portica.ICA;
 using Obrotro.Portica.Interop;
 using Obrotro.Utils.Kernel32;
