@@ -1,11 +1,31 @@
-// Namespaces of the policy and settings layer that first-commit files import (using) without using a type from them.
-// The policy accessors themselves live in Obrotro.ICA; these declarations only make the imports resolve.
+// Namespaces that first-commit files import (using) without using a type from them: the policy and settings layer,
+// and a few other areas. The policy accessors themselves live in Obrotro.ICA; these declarations only make the imports resolve.
+
+namespace IcaCdeStressAssembly
+{
+}
 
 namespace Obrotro.CDMPolicies
 {
 }
 
 namespace Obrotro.CDMSettings
+{
+}
+
+namespace Obrotro.Diagnostics.Eum
+{
+}
+
+namespace Obrotro.Diagnostics.Eum.Enums
+{
+}
+
+namespace Obrotro.Diagnostics.Eum.Extensions
+{
+}
+
+namespace Obrotro.DtsAgentLib
 {
 }
 
@@ -17,6 +37,10 @@ namespace Obrotro.ICA.Settings
 {
 }
 
+namespace Obrotro.IcaPolicies
+{
+}
+
 namespace Obrotro.ICASettings
 {
 }
@@ -25,7 +49,7 @@ namespace Obrotro.IOSettings
 {
 }
 
-namespace Obrotro.IcaPolicies
+namespace Obrotro.Logging.Win32
 {
 }
 
@@ -41,6 +65,18 @@ namespace Obrotro.Policies.Ica.IOSettings
 {
 }
 
+namespace Obrotro.Portica.Base.Utils
+{
+}
+
+namespace Obrotro.Portica.Gpalx
+{
+}
+
+namespace Obrotro.Portica.Keyboard
+{
+}
+
 namespace Obrotro.Portica.Policies
 {
 }
@@ -49,11 +85,27 @@ namespace Obrotro.Portica.Policy
 {
 }
 
+namespace Obrotro.Portica.RemoteConsole
+{
+}
+
 namespace Obrotro.Portica.Settings
 {
 }
 
+namespace Obrotro.Portica.Vc
+{
+}
+
 namespace Obrotro.Session
+{
+}
+
+namespace Obrotro.Utils.Ica.Vc.Printer
+{
+}
+
+namespace Obrotro.Utils.Ica.Vc.Printer.Authentication.GINA
 {
 }
 
@@ -77,15 +129,15 @@ namespace Obrotro.Utils.IcaIface.GraphicsPolicies
 {
 }
 
+namespace Obrotro.Utils.IcaIface.IcaCdeStressSettings
+{
+}
+
 namespace Obrotro.Utils.IcaIface.ICAPolicies
 {
 }
 
 namespace Obrotro.Utils.IcaIface.IOSettings
-{
-}
-
-namespace Obrotro.Utils.IcaIface.IcaCdeStressSettings
 {
 }
 
@@ -105,10 +157,22 @@ namespace Obrotro.Utils.IcaIface.WinstationSettings
 {
 }
 
+namespace Obrotro.Utils.Win32
+{
+}
+
+namespace Obrotro.Utils.WTSApi32
+{
+}
+
 namespace Obrotro.WindowStationSettings
 {
 }
 
 namespace Obrotro.WinstationSettings
+{
+}
+
+namespace Security
 {
 }

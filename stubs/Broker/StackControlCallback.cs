@@ -4,8 +4,8 @@
 // Notifications are only traced. Questions only a broker can answer fail honestly: there is no published
 // application and no reverse-seamless application, and a connection cannot be validated (COMException
 // CO_E_SERVER_EXEC_FAILURE, as when the broker agent's server is not running).
-// Note: under Mono, Marshal.GetTypeFromCLSID throws PlatformNotSupportedException, so BrokerAgentFacade's
-// activation fails before it gets here; the class is reached in process (new StackControlCallback()).
+// It is here because BrokerAgentFacade casts the activated object to this coclass type. Under Mono the activation
+// (Marshal.GetTypeFromCLSID) fails first, so each broker callback is traced as failed, as when no broker agent runs.
 using System;
 using System.Runtime.InteropServices;
 

@@ -13,27 +13,19 @@ using System.Text;
 namespace Obrotro.StandIns.Eventing
 {
     /// <summary>
-    /// What an ETW event descriptor carries (id, version, channel, level, opcode, task, keywords).
+    /// An ETW event descriptor: of its fields, the providers read the id, level and keywords.
     /// </summary>
     public abstract class EtwEventDescriptor
     {
         protected EtwEventDescriptor(int id, byte version, byte channel, byte level, byte opcode, int task, long keywords)
         {
             EventId = id;
-            Version = version;
-            Channel = channel;
             Level = level;
-            Opcode = opcode;
-            Task = task;
             Keywords = keywords;
         }
 
         public int EventId { get; private set; }
-        public byte Version { get; private set; }
-        public byte Channel { get; private set; }
         public byte Level { get; private set; }
-        public byte Opcode { get; private set; }
-        public int Task { get; private set; }
         public long Keywords { get; private set; }
     }
 
@@ -65,11 +57,6 @@ namespace Obrotro.StandIns.Eventing
         public bool WriteEvent(ref TDescriptor eventDescriptor, string data)
         {
             return Emit(eventDescriptor, data ?? string.Empty);
-        }
-
-        public bool WriteEvent(ref TDescriptor eventDescriptor, params object[] eventPayload)
-        {
-            return Emit(eventDescriptor, eventPayload == null ? string.Empty : string.Join(", ", eventPayload));
         }
 
         /// <summary>

@@ -1,18 +1,17 @@
 // Stand-in for the ICA kernel driver's devices (\\.\PicaMouseFilter, \\.\PicaKeyboardFilter,
 // \\.\PicaDriveControl, \\.\PicaParallelRedirector, \\.\PicaSerialRedirector, \\.\PicaAudioRedirector)
 // as CreateFile + DeviceIoControl reach them on Windows. The devices exist in this process only:
-// opening a name that is not one of them fails (as CreateFile would), and each IOCTL updates the device's
-// state (input routed to the remote client or not, CDM sessions bound) instead of a kernel driver.
+// opening a name that is not one of them fails (as CreateFile would). Each IOCTL is traced; a CDM bind or
+// unbind without its IOCTL_CDM_(UN)BIND_INFO fails.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace Obrotro.Utils.Kernel32
 {
     internal class Driver : IDisposable
     {
-        // The devices the ICA driver stack creates, and their state.
+        // The devices the ICA driver stack creates.
         private static readonly Dictionary<string, DeviceState> _devices = new Dictionary<string, DeviceState>(StringComparer.OrdinalIgnoreCase)
         {
             { @"\\.\PicaMouseFilter", new DeviceState() },
@@ -25,8 +24,6 @@ namespace Obrotro.Utils.Kernel32
 
         private const uint CDM_BIND = 0x8000E000;
         private const uint CDM_UNBIND = 0x8000E004;
-        private const uint CDM_START = 0x8000E058;
-        private const uint CDM_STOP = 0x8000E05C;
         private const int LogonIdOffset = 8;   // IOCTL_CDM_(UN)BIND_INFO: Status, FaultParameter, LogonId
 
         private readonly string _name;
@@ -35,10 +32,6 @@ namespace Obrotro.Utils.Kernel32
 
         internal class DeviceState
         {
-            public uint LastCode;
-            public bool Started;
-            public readonly HashSet<uint> BoundSessions = new HashSet<uint>();
-            public readonly List<uint> Codes = new List<uint>();
         }
 
         public Driver(string name, string devicePath)
@@ -79,35 +72,9 @@ namespace Obrotro.Utils.Kernel32
                 return false;
             }
 
-            lock (_devices)
+            if ((code == CDM_BIND || code == CDM_UNBIND) && (input == IntPtr.Zero || inputLength < LogonIdOffset + 4))
             {
-                state.LastCode = code;
-                state.Codes.Add(code);
-                switch (code)
-                {
-                    case CDM_START:
-                        state.Started = true;
-                        break;
-                    case CDM_STOP:
-                        state.Started = false;
-                        break;
-                    case CDM_BIND:
-                    case CDM_UNBIND:
-                        if (input == IntPtr.Zero || inputLength < LogonIdOffset + 4)
-                        {
-                            return false;
-                        }
-                        uint logonId = (uint)Marshal.ReadInt32(input, LogonIdOffset);
-                        if (code == CDM_BIND)
-                        {
-                            state.BoundSessions.Add(logonId);
-                        }
-                        else
-                        {
-                            state.BoundSessions.Remove(logonId);
-                        }
-                        break;
-                }
+                return false;
             }
 
             Trace.WriteLine(string.Format("Driver {0}: IOCTL 0x{1:X8} ({2} bytes in)", _name, code, inputLength), "Driver");

@@ -36,16 +36,7 @@ namespace Obrotro.Utils.Advapi32
             TokenAuditPolicy,
             TokenOrigin,
             TokenElevationType,
-            TokenLinkedToken,
-            TokenElevation,
-            TokenHasRestrictions,
-            TokenAccessInformation,
-            TokenVirtualizationAllowed,
-            TokenVirtualizationEnabled,
-            TokenIntegrityLevel,
-            TokenUIAccess,
-            TokenMandatoryPolicy,
-            TokenLogonSid
+            TokenLinkedToken
         }
 
         public enum TOKEN_ELEVATION_TYPE
@@ -58,23 +49,14 @@ namespace Obrotro.Utils.Advapi32
         [Flags]
         public enum SidAttributeFlags : uint
         {
-            SE_GROUP_MANDATORY = 0x00000001,
-            SE_GROUP_ENABLED_BY_DEFAULT = 0x00000002,
-            SE_GROUP_ENABLED = 0x00000004,
-            SE_GROUP_OWNER = 0x00000008,
-            SE_GROUP_USE_FOR_DENY_ONLY = 0x00000010,
-            SE_GROUP_INTEGRITY = 0x00000020,
-            SE_GROUP_INTEGRITY_ENABLED = 0x00000040,
-            SE_GROUP_RESOURCE = 0x20000000,
-            SE_GROUP_LOGON_ID = 0xC0000000
+            SE_GROUP_USE_FOR_DENY_ONLY = 0x00000010
         }
 
         public enum SecurityImpersonationLevel
         {
             SecurityAnonymous = 0,
             SecurityIdentification,
-            SecurityImpersonation,
-            SecurityDelegation
+            SecurityImpersonation
         }
 
         /// <summary>No Windows access token exists here: fails with ERROR_INVALID_HANDLE.</summary>

@@ -10,17 +10,14 @@ namespace Obrotro.Utils.Kernel32
     internal static class LastError
     {
         public const int ERROR_SUCCESS = 0;
-        public const int ERROR_FILE_NOT_FOUND = 2;
         public const int ERROR_ACCESS_DENIED = 5;
         public const int ERROR_INVALID_HANDLE = 6;
         public const int ERROR_NOT_ENOUGH_MEMORY = 8;
         public const int ERROR_NOT_SUPPORTED = 50;
         public const int ERROR_INVALID_PARAMETER = 87;
-        public const int ERROR_INSUFFICIENT_BUFFER = 122;
         public const int ERROR_MOD_NOT_FOUND = 126;
         public const int ERROR_PROC_NOT_FOUND = 127;
         public const int ERROR_ALREADY_EXISTS = 183;
-        public const int ERROR_SERVICE_DOES_NOT_EXIST = 1060;
         public const int ERROR_NONE_MAPPED = 1332;
         public const int ERROR_INVALID_SID = 1337;
         public const int RPC_S_SERVER_UNAVAILABLE = 1722;

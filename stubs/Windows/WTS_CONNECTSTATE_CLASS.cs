@@ -11,7 +11,6 @@ namespace Obrotro.Portica.Interop
         WTSIdle,
         WTSListen,
         WTSReset,
-        WTSDown,
-        WTSInit
+        WTSDown
     }
 }

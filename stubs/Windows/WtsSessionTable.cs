@@ -21,7 +21,6 @@ namespace Obrotro.Portica.Interop
             public WTS_CONNECTSTATE_CLASS State;
             public string UserName = string.Empty;
             public string DomainName = string.Empty;
-            public readonly List<string> Messages = new List<string>();
 
             public bool IsConsole
             {
@@ -167,7 +166,7 @@ namespace Obrotro.Portica.Interop
         }
 
         /// <summary>Sets the connect state of a session. Returns false when it does not exist.</summary>
-        public static bool SetState(int sessionId, WTS_CONNECTSTATE_CLASS state)
+        private static bool SetState(int sessionId, WTS_CONNECTSTATE_CLASS state)
         {
             lock (_lock)
             {
@@ -187,21 +186,6 @@ namespace Obrotro.Portica.Interop
             lock (_lock)
             {
                 _sessions[sessionId] = new Session { SessionId = sessionId, WinStationName = winStationName, State = state };
-            }
-        }
-
-        /// <summary>Delivers a message box text to a session (there is no desktop to show it). Returns false when it does not exist.</summary>
-        internal static bool PostMessage(int sessionId, string title, string text)
-        {
-            lock (_lock)
-            {
-                Session session;
-                if (!_sessions.TryGetValue(sessionId, out session))
-                {
-                    return false;
-                }
-                session.Messages.Add(title + ": " + text);
-                return true;
             }
         }
     }

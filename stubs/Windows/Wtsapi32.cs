@@ -1,6 +1,6 @@
 // Stand-in for wtsapi32.dll (terminal services API): every WTS call the service makes, answered from the
-// session table (WtsSessionTable). Logoff and disconnect change the table. A message sent to a session is
-// delivered to the table and traced (there is no desktop to show it); without waiting it answers IDASYNC.
+// session table (WtsSessionTable). Logoff and disconnect change the table. A message sent to an existing session
+// is traced (there is no desktop to show it); without waiting it answers IDASYNC.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -161,7 +161,7 @@ namespace Obrotro.Portica.Interop
                                           uint messageLength, uint style, uint timeout, out uint response, bool wait)
         {
             response = 0;
-            if (Lookup(server, sessionId) == null || !WtsSessionTable.PostMessage((int)sessionId, title, message))
+            if (Lookup(server, sessionId) == null)
             {
                 return false;
             }

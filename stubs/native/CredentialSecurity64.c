@@ -2,8 +2,8 @@
  * Stand-in for the maker's credential security DLL (CredentialSecurity64.dll): the algorithms the broker and the
  * VDA agree on to hash logon tickets and to protect the password sent with a ticket. Mono finds it as
  * libCredentialSecurity64.so for "CredentialSecurity64.dll" (64-bit process).
- * Exports exactly what Obrotro.Portica.Interop.CredentialSecurity P/Invokes. Strings are UTF-16 (CharSet.Unicode).
- * Two algorithm versions, both real and reversible where they must be:
+ * Exports what the service calls through Obrotro.Portica.Interop.CredentialSecurity (no code calls its SelectVersion
+ * and EncryptPassword wrappers). Strings are UTF-16 (CharSet.Unicode). Two algorithm versions, both real:
  *   version 1: ticket hash FNV-1a 64; password cipher: xorshift64* keystream keyed by FNV-1a(ticket, nonce)
  *   version 2: ticket hash SHA-256;   password cipher: SHA-256 counter-mode keystream keyed by SHA-256(ticket, nonce)
  * Encrypted password: [version:1][nonce:16][ciphertext of UTF-16 password without terminator][tag:8],
@@ -11,10 +11,8 @@
  */
 #include <stdbool.h>
 #include <stdint.h>
-#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <time.h>
 
 #define MAX_VERSION 2
 #define NONCE_SIZE 16
@@ -139,26 +137,6 @@ static void secure_zero(void *p, size_t n)
         *v++ = 0;
 }
 
-static void random_bytes(unsigned char *out, size_t n)
-{
-    FILE *f = fopen("/dev/urandom", "rb");
-    size_t got = 0;
-    if (f != NULL)
-    {
-        got = fread(out, 1, n, f);
-        fclose(f);
-    }
-    if (got < n)
-    {
-        uint64_t seed = (uint64_t)time(NULL) ^ (uint64_t)(uintptr_t)out ^ (uint64_t)clock();
-        for (size_t i = got; i < n; i++)
-        {
-            seed ^= seed << 13; seed ^= seed >> 7; seed ^= seed << 17;
-            out[i] = (unsigned char)seed;
-        }
-    }
-}
-
 /* The keystream of a version, keyed by (ticket, nonce), XORed over data in place. Also gives the tag. */
 typedef struct
 {
@@ -253,14 +231,6 @@ int32_t CredSec_QueryMaxVersion(void)
     return MAX_VERSION;
 }
 
-/* The highest version both sides know, or 0 when there is none. */
-int32_t CredSec_SelectVersion(int32_t max_version)
-{
-    if (max_version < 1)
-        return 0;
-    return max_version < MAX_VERSION ? max_version : MAX_VERSION;
-}
-
 int32_t CredSec_HashTicket(int32_t version, const uint16_t *ticket, unsigned char **hash, int32_t *length)
 {
     *hash = NULL;
@@ -288,36 +258,6 @@ int32_t CredSec_HashTicket(int32_t version, const uint16_t *ticket, unsigned cha
         sha256_final(&s, out);
     }
     *hash = out;
-    *length = (int32_t)size;
-    return 1;
-}
-
-int32_t CredSec_EncryptPassword(int32_t version, const uint16_t *password, const uint16_t *ticket,
-                                unsigned char **encrypted, int32_t *length)
-{
-    *encrypted = NULL;
-    *length = 0;
-    if (!valid_version(version) || password == NULL || ticket == NULL)
-        return 0;
-
-    size_t plain_size = wide_length(password) * 2;
-    size_t size = 1 + NONCE_SIZE + plain_size + TAG_SIZE;
-    unsigned char *out = malloc(size);
-    if (out == NULL)
-        return 0;
-
-    out[0] = (unsigned char)version;
-    random_bytes(out + 1, NONCE_SIZE);
-
-    cipher c;
-    cipher_init(&c, version, ticket, out + 1);
-    unsigned char *body = out + 1 + NONCE_SIZE;
-    memcpy(body, password, plain_size);
-    cipher_tag(&c, body, plain_size, body + plain_size);
-    cipher_apply(&c, body, plain_size);
-    secure_zero(&c, sizeof(c));
-
-    *encrypted = out;
     *length = (int32_t)size;
     return 1;
 }

@@ -1,11 +1,11 @@
 /*
  * Stand-in for the maker's graphics manager DLL (gfxmgr.dll), which on Windows switches a session's display
  * between the physical console and the remote ICA client. Mono finds it as libgfxmgr.so for "gfxmgr.dll".
- * Exports exactly what Obrotro.Portica.Interop.GfxMgr P/Invokes. It keeps the display state of each session:
- *   Connect            display handed to the remote client (the redraw-screen settings are kept)
+ * Exports exactly what Obrotro.Portica.Interop.GfxMgr P/Invokes. It keeps whether each session's display is remote:
+ *   Connect            display handed to the remote client (needs the redraw-screen settings)
  *   Disconnect         display back to the local console; fails if it was not remote
  *   ClientCmd/RedrawRect  commands for the remote display; fail unless the display is remote
- *   DisplaySasDesktop  ICA_SAS_DESKTOP command (0 disable, 1 enable the secure attention desktop)
+ *   DisplaySasDesktop  ICA_SAS_DESKTOP command (0 disable, 1 enable the secure attention desktop; others fail)
  *   NotifyLogon        the session's user logged on
  *   Close              forgets the session
  * There is no display driver on Linux: nothing is drawn.
@@ -13,7 +13,6 @@
 #include <pthread.h>
 #include <stdbool.h>
 #include <stdint.h>
-#include <stdlib.h>
 #include <string.h>
 
 #define MAX_SESSIONS 256
@@ -23,12 +22,6 @@ typedef struct
     bool used;
     int32_t session_id;
     bool remote;
-    bool restore_console;
-    bool sas_desktop;
-    bool logged_on;
-    uint32_t commands;
-    uint32_t settings_size;
-    unsigned char *settings;
 } gfx_session;
 
 static gfx_session sessions[MAX_SESSIONS];
@@ -57,25 +50,12 @@ bool Connect(int32_t session_id, const void *settings, uint32_t settings_size)
 {
     if (settings == NULL || settings_size == 0)
         return false;
-    unsigned char *copy = malloc(settings_size);
-    if (copy == NULL)
-        return false;
-    memcpy(copy, settings, settings_size);
-
     pthread_mutex_lock(&lock);
     gfx_session *s = find(session_id, true);
-    if (s == NULL)
-    {
-        pthread_mutex_unlock(&lock);
-        free(copy);
-        return false;
-    }
-    free(s->settings);
-    s->settings = copy;
-    s->settings_size = settings_size;
-    s->remote = true;
+    if (s != NULL)
+        s->remote = true;
     pthread_mutex_unlock(&lock);
-    return true;
+    return s != NULL;
 }
 
 bool Disconnect(int32_t session_id, int32_t restore_console)
@@ -84,10 +64,7 @@ bool Disconnect(int32_t session_id, int32_t restore_console)
     gfx_session *s = find(session_id, false);
     bool ok = s != NULL && s->remote;
     if (ok)
-    {
         s->remote = false;
-        s->restore_console = restore_console != 0;
-    }
     pthread_mutex_unlock(&lock);
     return ok;
 }
@@ -99,8 +76,6 @@ static bool remote_command(int32_t session_id, const void *data, uint32_t size)
     pthread_mutex_lock(&lock);
     gfx_session *s = find(session_id, false);
     bool ok = s != NULL && s->remote;
-    if (ok)
-        s->commands++;
     pthread_mutex_unlock(&lock);
     return ok;
 }
@@ -121,25 +96,12 @@ bool DisplaySasDesktop(int32_t session_id, const void *data, uint32_t size)
         return false;
     int32_t cmd;
     memcpy(&cmd, data, sizeof(cmd));
-    if (cmd != 0 && cmd != 1)
-        return false;
-
-    pthread_mutex_lock(&lock);
-    gfx_session *s = find(session_id, true);
-    if (s != NULL)
-        s->sas_desktop = cmd == 1;
-    pthread_mutex_unlock(&lock);
-    return s != NULL;
+    return cmd == 0 || cmd == 1;
 }
 
 bool NotifyLogon(int32_t session_id)
 {
-    pthread_mutex_lock(&lock);
-    gfx_session *s = find(session_id, true);
-    if (s != NULL)
-        s->logged_on = true;
-    pthread_mutex_unlock(&lock);
-    return s != NULL;
+    return true;
 }
 
 void Close(int32_t session_id)
@@ -147,9 +109,6 @@ void Close(int32_t session_id)
     pthread_mutex_lock(&lock);
     gfx_session *s = find(session_id, false);
     if (s != NULL)
-    {
-        free(s->settings);
         memset(s, 0, sizeof(*s));
-    }
     pthread_mutex_unlock(&lock);
 }

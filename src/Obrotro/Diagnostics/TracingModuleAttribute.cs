@@ -8,23 +8,8 @@ namespace Obrotro.Diagnostics
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed class TracingModuleAttribute : Attribute
     {
-        private readonly string _name;
-        private readonly string _guid;
-
         public TracingModuleAttribute(string name, string guid)
         {
-            _name = name;
-            _guid = guid;
-        }
-
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        public string Guid
-        {
-            get { return _guid; }
         }
     }
 }

@@ -8,16 +8,6 @@ namespace Obrotro.ICA
     /// </summary>
     public class CDMSettingsAccessors : PolicyAccessor
     {
-        public CDMSettingsAccessors()
-            : this(LockSetting.NoLock, CacheSetting.None)
-        {
-        }
-
-        public CDMSettingsAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public CDMSettingsAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

@@ -8,21 +8,6 @@ namespace Obrotro.ICA
     /// </summary>
     public class CdmPoliciesAccessors : PolicyAccessor
     {
-        public CdmPoliciesAccessors()
-            : this(LockSetting.NoLock, CacheSetting.None)
-        {
-        }
-
-        public CdmPoliciesAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
-        public CdmPoliciesAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
-            : base(NoSession, lockSetting, cacheSetting)
-        {
-        }
-
         public CdmPoliciesAccessors(int sessionId)
             : base(sessionId, LockSetting.NoLock, CacheSetting.None)
         {

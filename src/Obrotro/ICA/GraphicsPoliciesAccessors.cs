@@ -14,11 +14,6 @@ namespace Obrotro.ICA
         {
         }
 
-        public GraphicsPoliciesAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public GraphicsPoliciesAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

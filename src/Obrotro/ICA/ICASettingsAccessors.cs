@@ -8,16 +8,6 @@ namespace Obrotro.ICA
     /// </summary>
     public class ICASettingsAccessors : PolicyAccessor
     {
-        public ICASettingsAccessors()
-            : this(LockSetting.NoLock, CacheSetting.None)
-        {
-        }
-
-        public ICASettingsAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public ICASettingsAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

@@ -8,16 +8,6 @@ namespace Obrotro.ICA
     /// </summary>
     public class IOSettingsAccessors : PolicyAccessor
     {
-        public IOSettingsAccessors()
-            : this(LockSetting.NoLock, CacheSetting.None)
-        {
-        }
-
-        public IOSettingsAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public IOSettingsAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

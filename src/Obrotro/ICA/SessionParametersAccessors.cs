@@ -13,11 +13,6 @@ namespace Obrotro.ICA
         {
         }
 
-        public SessionParametersAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public SessionParametersAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

@@ -8,21 +8,6 @@ namespace Obrotro.ICA
     /// </summary>
     public class VCPoliciesAccessors : PolicyAccessor
     {
-        public VCPoliciesAccessors()
-            : this(LockSetting.NoLock, CacheSetting.None)
-        {
-        }
-
-        public VCPoliciesAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
-        public VCPoliciesAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
-            : base(NoSession, lockSetting, cacheSetting)
-        {
-        }
-
         public VCPoliciesAccessors(int sessionId)
             : base(sessionId, LockSetting.NoLock, CacheSetting.None)
         {

@@ -13,11 +13,6 @@ namespace Obrotro.ICA
         {
         }
 
-        public WDSettingsAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public WDSettingsAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

@@ -13,11 +13,6 @@ namespace Obrotro.ICA
         {
         }
 
-        public WinstationAccessors(LockSetting lockSetting)
-            : this(lockSetting, CacheSetting.None)
-        {
-        }
-
         public WinstationAccessors(LockSetting lockSetting, CacheSetting cacheSetting)
             : base(NoSession, lockSetting, cacheSetting)
         {

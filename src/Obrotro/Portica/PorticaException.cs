@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 
 namespace Obrotro.Portica
 {
@@ -17,11 +16,6 @@ namespace Obrotro.Portica
 
         public PorticaException(string message, Exception innerException)
             : base(message, innerException)
-        {
-        }
-
-        protected PorticaException(SerializationInfo info, StreamingContext context)
-            : base(info, context)
         {
         }
     }

@@ -30,15 +30,9 @@ namespace Obrotro.GroupPolicy.Accessors
         protected PolicyAccessor(int sessionId, LockSetting lockSetting, CacheSetting cacheSetting)
         {
             SessionId = sessionId;
-            Lock = lockSetting;
-            Cache = cacheSetting;
         }
 
         public int SessionId { get; private set; }
-
-        public LockSetting Lock { get; private set; }
-
-        public CacheSetting Cache { get; private set; }
 
         public static string GroupName(Type accessorType)
         {

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
+using Obrotro.Utils.Diagnostics;
 
 namespace Obrotro.Portica.Base
 {
@@ -33,9 +34,11 @@ namespace Obrotro.Portica.Base
                     {
                         callback(null);
                     }
-                    catch (Exception ex)
+                    catch (Exception exception)
                     {
-                        Trace.WriteLine("CustomThreadPool: work item failed: " + ex, "Error");
+                        FunctionTrace functionTrace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+                        functionTrace.Except(exception);
+                        functionTrace.Exit();
                     }
                     finally
                     {

@@ -22,11 +22,6 @@ namespace Obrotro.Portica.Base
             get { return _enumIndex; }
         }
 
-        public Type EnumType
-        {
-            get { return _enumType; }
-        }
-
         public string Name
         {
             get { return Enum.GetName(_enumType, _enumIndex) ?? _enumIndex.ToString(); }

@@ -15,12 +15,10 @@ namespace Obrotro.Utils.Kernel32
         private readonly uint _size;
         private uint _length;
         private bool _secureZeroMem;
-        private readonly MethodBase _owner;
 
         public UnmanagedBuffer(uint size, MethodBase owner)
         {
             _size = size;
-            _owner = owner;
             _address = Marshal.AllocHGlobal((int)Math.Max(size, 1u));
             Zero(_address, Math.Max(size, 1u));
         }
@@ -72,11 +70,6 @@ namespace Obrotro.Utils.Kernel32
         public bool SecureZeroMem
         {
             set { _secureZeroMem = value; }
-        }
-
-        public MethodBase Owner
-        {
-            get { return _owner; }
         }
 
         // Read a T at offset; false if it does not fit in the buffer.
