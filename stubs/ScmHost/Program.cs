@@ -1,4 +1,5 @@
-// Stand-in for the Windows service control manager and terminal services' session notifications (Windows host).
+// Stand-in for the Windows service control manager, terminal services' session notifications and the broker agent
+// (Windows host).
 // mono-service runs the service's Main and OnStart/OnStop, but delivers no session change, power or shutdown
 // notification. This program runs PicaSvc2.exe's Main the way mono-service does (through Mono's
 // ServiceBase.RunService hook), starts the service it hands over, then reads commands on stdin:
@@ -7,8 +8,12 @@
 //   power STATUS              any PowerBroadcastStatus (Suspend, ResumeSuspend, ...)
 //   shutdown                  the machine shuts down
 //   stop                      the SCM stops the service
-// and prints what the service returns.
+//   broker METHOD [ARG ...]   the broker agent calls METHOD of IStackControl2 on the service's own StackControl (the
+//                             object the COM server hands the broker); ARGs are converted by the parameter types
+//                             (Guid, enum member name, number, string)
+// and prints what the service returns (for a broker call: the return value and each out value, field by field).
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.ServiceProcess;
 
@@ -105,6 +110,10 @@ namespace Obrotro.ScmHost
                     Console.WriteLine("service stopped");
                     return false;
 
+                case "broker":
+                    Broker(words);
+                    break;
+
                 default:
                     Console.WriteLine("unknown command: {0}", words[0]);
                     break;
@@ -123,6 +132,65 @@ namespace Obrotro.ScmHost
             System.Threading.Thread.Sleep(300);
             WinBaseFsm fsm = Singleton<SessionManager>.Instance.RetrieveWinFsm(sessionId);
             Console.WriteLine("session {0}: {1} -> {2}", sessionId, reason, fsm == null ? "no state machine" : fsm.CurrentStateName);
+        }
+
+        static void Broker(string[] words)
+        {
+            MethodInfo method = typeof(StackControl).GetMethod(words[1]);
+            ParameterInfo[] parameters = method.GetParameters();
+            object[] args = new object[parameters.Length];
+            int word = 2;
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                Type type = parameters[i].ParameterType;
+                if (!parameters[i].IsOut)
+                {
+                    string text = words[word++];
+                    args[i] = type == typeof(Guid) ? Guid.Parse(text)
+                            : type.IsEnum ? Enum.Parse(type, text, true)
+                            : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                }
+            }
+
+            object result = method.Invoke(new StackControl(), args);
+            if (method.ReturnType != typeof(void))
+            {
+                Print("return", result);
+            }
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                if (parameters[i].IsOut)
+                {
+                    Print(parameters[i].Name, args[i]);
+                }
+            }
+            Console.WriteLine("{0}: done", method.Name);
+        }
+
+        // A value, each element of an array, or each field of a struct.
+        static void Print(string name, object value)
+        {
+            Array array = value as Array;
+            Type type = value == null ? null : value.GetType();
+            if (array != null)
+            {
+                Console.WriteLine("{0}: {1} element(s)", name, array.Length);
+                for (int i = 0; i < array.Length; i++)
+                {
+                    Print(name + "[" + i + "]", array.GetValue(i));
+                }
+            }
+            else if (type != null && type.IsValueType && !type.IsPrimitive && !type.IsEnum && type != typeof(Guid))
+            {
+                foreach (FieldInfo field in type.GetFields())
+                {
+                    Print(name + "." + field.Name, field.GetValue(value));
+                }
+            }
+            else
+            {
+                Console.WriteLine("{0} = {1}", name, value ?? "null");
+            }
         }
 
         static object Call(string method, params object[] args)
