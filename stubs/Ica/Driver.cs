@@ -12,14 +12,14 @@ namespace Obrotro.Utils.Kernel32
     internal class Driver : IDisposable
     {
         // The devices the ICA driver stack creates.
-        private static readonly Dictionary<string, DeviceState> _devices = new Dictionary<string, DeviceState>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> _devices = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            { @"\\.\PicaMouseFilter", new DeviceState() },
-            { @"\\.\PicaKeyboardFilter", new DeviceState() },
-            { @"\\.\PicaDriveControl", new DeviceState() },
-            { @"\\.\PicaParallelRedirector", new DeviceState() },
-            { @"\\.\PicaSerialRedirector", new DeviceState() },
-            { @"\\.\PicaAudioRedirector", new DeviceState() },
+            @"\\.\PicaMouseFilter",
+            @"\\.\PicaKeyboardFilter",
+            @"\\.\PicaDriveControl",
+            @"\\.\PicaParallelRedirector",
+            @"\\.\PicaSerialRedirector",
+            @"\\.\PicaAudioRedirector",
         };
 
         private const uint CDM_BIND = 0x8000E000;
@@ -28,11 +28,7 @@ namespace Obrotro.Utils.Kernel32
 
         private readonly string _name;
         private readonly string _devicePath;
-        private DeviceState _open;
-
-        internal class DeviceState
-        {
-        }
+        private bool _open;
 
         public Driver(string name, string devicePath)
         {
@@ -47,27 +43,24 @@ namespace Obrotro.Utils.Kernel32
 
         public bool Open()
         {
-            lock (_devices)
+            if (!_open && !_devices.Contains(_devicePath))
             {
-                if (_open == null && !_devices.TryGetValue(_devicePath, out _open))
-                {
-                    Trace.WriteLine(string.Format("Driver {0}: device {1} not found", _name, _devicePath), "Driver");
-                    return false;
-                }
-                return true;
+                Trace.WriteLine(string.Format("Driver {0}: device {1} not found", _name, _devicePath), "Driver");
+                return false;
             }
+            _open = true;
+            return true;
         }
 
         public void Close()
         {
-            _open = null;
+            _open = false;
         }
 
         public bool DeviceIoControl(uint code, IntPtr input, uint inputLength, IntPtr output, uint outputLength, ref uint bytesReturned, IntPtr overlapped)
         {
             bytesReturned = 0;
-            DeviceState state = _open;
-            if (state == null)
+            if (!_open)
             {
                 return false;
             }
